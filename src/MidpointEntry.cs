@@ -17,7 +17,7 @@ internal sealed class MidpointEntry : Entity
         var player = level.Tracker.GetEntity<Player>();
         if (MidpointCutscene.Current != null || level.Session.GetFlag(MidpointRooms.SeenFlag)) { RemoveSelf(); return; }
         if (player == null || player.Dead || player.StateMachine.State != Player.StNormal || level.InCutscene || level.Transitioning) return;
-        MidpointCutscene.TryStart(level, player, fall ? MidpointCutscene.Stage.Fall : MidpointCutscene.Stage.IntroBridge,
+        MidpointCutscene.TryStart(level, player, fall ? MidpointCutscene.Stage.Fall : MidpointCutscene.Stage.Bridge,
             null, MidpointRooms.BridgeRoom, MidpointRooms.FallRoom);
         RemoveSelf();
     }

@@ -81,7 +81,7 @@ internal sealed class MidpointLightning
         for (int i = 1; i < points.Length && i - 1 < drawn; i++)
         {
             float partFade = 1 - i / (float)points.Length * 0.25f;
-            var a = (points[i - 1] - camera) * 6, b = (Vector2.Lerp(points[i - 1], points[i], Math.Min(1, drawn - i + 1)) - camera) * 6;
+            Vector2 a = (points[i - 1] - camera) * 6, b = (Vector2.Lerp(points[i - 1], points[i], Math.Min(1, drawn - i + 1)) - camera) * 6;
             a = new Vector2((float)Math.Round(a.X / 6) * 6, (float)Math.Round(a.Y / 6) * 6);
             b = new Vector2((float)Math.Round(b.X / 6) * 6, (float)Math.Round(b.Y / 6) * 6);
             Draw.Line(a, b, new Color(180, 188, 195) * alpha * 0.08f, (width + 3) * 6 * partFade);

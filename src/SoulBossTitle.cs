@@ -128,3 +128,56 @@ internal static class SoulBossTitle
         Monocle.Draw.Line(a, b, ink, 3f);
     }
 }
+
+/// <summary>The opening's captions: SoulBossTitle's glyphs set in blocks, one block a game pixel on the HUD.</summary>
+internal static class StoryPixelFont
+{
+    private const int Pixel = 6, Advance = 8, LineHeight = 9, Columns = 320 / Advance - 1;
+
+    internal static void Draw(string text, int visible, int y, Color color)
+    {
+        var lines = new List<string>();
+        var line = "";
+        foreach (var word in text.Split(' ', '\n'))
+        {
+            if (line.Length > 0 && line.Length + 1 + word.Length > Columns)
+            {
+                lines.Add(line);
+                line = word;
+            }
+            else line = line.Length > 0 ? line + " " + word : word;
+        }
+
+        lines.Add(line);
+        foreach (var row in lines)
+        {
+            var x = (320 - row.Length * Advance + 1) / 2;
+            foreach (var ch in row)
+            {
+                if (visible-- <= 0) return;
+                DrawGlyph(ch, x, y, color);
+                x += Advance;
+            }
+
+            visible--;
+            y += LineHeight;
+        }
+    }
+
+    private static void DrawGlyph(char ch, int x, int y, Color color)
+    {
+        if (!SoulBossTitle.Glyphs.TryGetValue(ch, out var strokes)) return;
+
+        var lit = new bool[49];
+        foreach (var s in strokes.Split(' '))
+        {
+            int x0 = s[0] - '0', y0 = s[1] - '0', dx = s[2] - '0' - x0, dy = s[3] - '0' - y0;
+            var steps = System.Math.Max(1, System.Math.Max(System.Math.Abs(dx), System.Math.Abs(dy)));
+            for (var i = 0; i <= steps; i++)
+                lit[(y0 + (int)System.Math.Round(dy * i / (float)steps)) * 7 + x0 + (int)System.Math.Round(dx * i / (float)steps)] = true;
+        }
+
+        for (var i = 0; i < lit.Length; i++)
+            if (lit[i]) Monocle.Draw.Rect((x + i % 7) * Pixel, (y + i / 7) * Pixel, Pixel, Pixel, color);
+    }
+}

@@ -1,6 +1,7 @@
-namespace Celeste.Mod.LastCelesteMountain; using System;
+using System;
 using Celeste.Mod.Entities;using Microsoft.Xna.Framework;
 using Monocle;
+namespace Celeste.Mod.LastCelesteMountain;
 [CustomEntityAttribute("LastCelesteMountain/StormBoss")]public class StormBoss:Entity{int health;float invulnerable,attack=1.8f,clock;Vector2 home;Microsoft.Xna.Framework.Vector2[] relayHomes;int relay;string flag;
  public StormBoss(EntityData d,Vector2 offset):base(d.Position+offset){home=Position;health=Math.Max(1,d.Int("health",5));flag=d.Attr("defeatFlag","last_mountain_boss_defeated");Collider=new Circle(14);Depth=-1000;relayHomes=d.Bool("routeFight")?d.NodesOffset(offset):new Microsoft.Xna.Framework.Vector2[0];Add(new PlayerCollider(p=>{if(invulnerable<=0f)p.Die(Calc.SafeNormalize(p.Center-Center,Vector2.UnitY));}));}
  public override void Added(Scene scene){base.Added(scene);if(((Level)scene).Session.GetFlag(flag))RemoveSelf();}

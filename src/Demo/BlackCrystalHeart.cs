@@ -10,7 +10,7 @@ namespace Celeste.Mod.LastCelesteMountain;
 [CustomEntity("LastCelesteMountain/BlackCrystalHeart")]
 public sealed class BlackCrystalHeart : Entity
 {
-  private readonly SoulSmoke smoke = new SoulSmoke(absolute: true);
+  private readonly SoulSmoke smoke = new SoulSmoke(dense: true);
   private float age,nextSmoke,bounceDelay;
   private bool shattered;
   internal readonly bool FinalHeart;
@@ -43,7 +43,7 @@ public sealed class BlackCrystalHeart : Entity
     if(Taken || player.Dead || SceneAs<Level>() is not { } level || level.InCutscene || level.Transitioning || (FinalHeart && !level.Session.GetFlag("lcm_ending_conversation_seen"))) return;
     if(CanCollect(FinalHeart,player.DashAttacking))
     {
-      HeartEndingCutscene.Start(level,player,this,FinalHeart ? HeartEndingCutscene.Kind.Final : HeartEndingCutscene.Kind.Black);
+      HeartEndingCutscene.Start(level,player,this,FinalHeart ? HeartEndingCutscene.Kind.Credits : HeartEndingCutscene.Kind.Gateway);
     }
     else if(bounceDelay<=0f)
     {
@@ -87,7 +87,7 @@ public sealed class BlackCrystalHeart : Entity
       return;
     }
     if(Sprite!=null&&Scene!=null) Scene.Add(new BlackHeartShards(Sprite.RenderPosition,Sprite.Texture,Sprite.Origin));
-    smoke.Emit(Position,40,absolute:true);
+    smoke.Emit(Position,40,burst:true);
   }
   public override void Update()
   {
@@ -102,7 +102,7 @@ public sealed class BlackCrystalHeart : Entity
       if(!FinalHeart&&nextSmoke<=0f)
       {
         nextSmoke=.07f;
-        smoke.Emit(Position+Sprite.Position,3,absolute:false);
+        smoke.Emit(Position+Sprite.Position,3,burst:false);
       }
     }
     if(FinalHeart&&Sprite!=null)

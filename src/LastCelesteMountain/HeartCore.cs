@@ -84,7 +84,7 @@ public sealed class HeartCoreBackdrop : Entity {
                         color = Color.Lerp(color, Color.White * (color.A / 255f), beat * tension * 0.35f);
                         Vector2 point = Local(new Vector2(vein.X, vein.Y));
                         Draw.Rect(point.X, point.Y, vein.Length, 1, color);
-                        float bloom = color.R / (float)Math.Max(1, color.A) * (0.07f + beat * 0.07f * tension);
+                        float bloom = color.R / (float)Math.Max(1, (int)color.A) * (0.07f + beat * 0.07f * tension);
                         Draw.Rect(point.X - 1, point.Y - 1, vein.Length + 2, 3, Color.White * (bloom * color.A / 255f));
                     }
                     for (int r = 0; r < routes.Count; r++) {
@@ -181,7 +181,7 @@ public sealed class HeartCoreBackdrop : Entity {
     internal static Color LavaTone(Color pixel, float y, float time) {
         // Traveling luminance: one shimmer crawl along each vein.
         float shimmer = 0.5f + 0.5f * (float)Math.Sin(y * 0.24f - time * 3.2f);
-        float source = pixel.G * 255f / Math.Max(1, pixel.A) / 255f;
+        float source = pixel.G * 255f / Math.Max(1, (int)pixel.A) / 255f;
         int value = (int)Math.Round(MathHelper.Clamp(181f + shimmer * 62f + source * 16f, 0f, 255f) * pixel.A / 255f);
         return new Color(value, value, value, pixel.A);
     }

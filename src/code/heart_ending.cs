@@ -1,5 +1,3 @@
-namespace Celeste.Mod.LastCelesteMountain;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,6 +5,8 @@ using System.Runtime.InteropServices;
 using Celeste;
 using Microsoft.Xna.Framework;
 using Monocle;
+
+namespace Celeste.Mod.LastCelesteMountain;
 
 internal sealed class HeartApproach : Entity {
     internal static HeartApproach Current;

@@ -17,6 +17,7 @@ public class TeleportZone : Entity
         this.Collider = new Monocle.Hitbox(d.Width, d.Height);
         Distance = Math.Max(8f, d.Float("distance", 64f));
         Depth = 100;
+        corner = GFX.Game["objects/LastCelesteMountain/teleportZone/corner"]; edge = GFX.Game["objects/LastCelesteMountain/teleportZone/edge"];
         Add(zoneLight = new global::Celeste.VertexLight(new Vector2(Width / 2f, Height / 2f), new Color(175, 216, 142), 0.14f, 6, (int)MathHelper.Clamp(new Vector2(Width,Height).Length()/2f+20f,28f,112f)));
         cornerGlow = new[] { new global::Celeste.BloomPoint(new Vector2(0f, 0f), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(Width, 0f), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(Width, Height), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(0f, Height), 0.1f, 10f) };
         foreach (global::Celeste.BloomPoint light in cornerGlow) Add(light);

@@ -346,7 +346,7 @@ public sealed class HeartEndingCutscene : CutsceneEntity
                 PixelFontSize font = cjk ? testerChineseFont : testerLatinFont;
                 font?.Draw(card[i], new Vector2(960f, 530f + (i - 2) * 100f), new Vector2(0.5f, 0.5f), Vector2.One * 0.82f, Color.White * alpha);
             }
-            else SoulBossTitle.DrawAt(card[i], alpha, reveal, new Vector2(960f, 510f + (i - 2) * 110f), page == 3 ? 0.68f : 1.05f);
+            else SoulBossTitle.DrawAt(card[i], alpha, reveal, new Vector2(960f, 510f + (i - 2) * 110f), page == 3 ? 0.68f : 1.05f, false);
         }
     }
 

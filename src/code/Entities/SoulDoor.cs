@@ -12,7 +12,7 @@ namespace Celeste.Mod.LastCelesteMountain {
         public bool Opening { get; private set; }
         internal string HomeRoom { get; private set; }
 
-        private readonly SoulSmoke smoke = new(invisible: false);
+        private readonly SoulSmoke smoke = new(dense: false);
         private float clock = Calc.NextFloat(Calc.Random, 10f);
         private float openAge, bumpCooldown, emitTimer;
 
@@ -49,7 +49,7 @@ namespace Celeste.Mod.LastCelesteMountain {
             bumpCooldown = 0.18f;
             if (Audio.AudioInitialized)
                 Audio.Play("event:/game/03_resort/forcefield_bump", player.Center).setVolume(0.6f);
-            smoke.Emit(player.Center, 6, invisible: true);
+            smoke.Emit(player.Center, 6, burst: true);
         }
 
         public override void Update() {
@@ -67,7 +67,7 @@ namespace Celeste.Mod.LastCelesteMountain {
                 if (Audio.AudioInitialized)
                     Audio.Play("event:/game/03_resort/forcefield_vanish", Center).setVolume(0.65f);
                 for (int y = 4; y < Height; y += 8)
-                    smoke.Emit(new Vector2(CenterX, Y + y), 4, invisible: true);
+                    smoke.Emit(new Vector2(CenterX, Y + y), 4, burst: true);
             }
             if (Opening) {
                 openAge += dt;

@@ -17,7 +17,7 @@ namespace Celeste.Mod.LastCelesteMountain {
         internal string HomeRoom { get; private set; }
 
         private readonly float chaseSpeed;
-        private readonly SoulSmoke smoke = new(invisible: true);
+        private readonly SoulSmoke smoke = new(dense: true);
         private readonly SoulEmbers embers = new();
         private EventInstance whisper;
         private float clock = Calc.NextFloat(Calc.Random, 10f);

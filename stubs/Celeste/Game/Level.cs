@@ -1,0 +1,196 @@
+// Stand-in for Celeste's level: rooms loaded from the map, the camera, bounds, cutscene state and drawing.
+using System;
+using System.Collections.Generic;
+using Celeste.Mod;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Monocle;
+
+namespace Celeste;
+
+public class Level : Scene {
+    public Session Session;
+    public Camera Camera = new();
+    public Vector2 CameraOffset;
+    public Rectangle Bounds;
+    public bool InCutscene, Transitioning, Completed;
+    public float ShakeTimer;
+    public DisplacementRenderer Displacement = new();
+    public ScreenWipe Wipe;
+    public SolidTiles SolidTiles;
+    public BackgroundTiles BgTiles;
+
+    public Level(Session session) => Session = session;
+
+    public bool FrozenOrPaused => Paused || Engine.FreezeTimer > 0f;
+    public Player Player => Tracker.GetEntity<Player>();
+
+    public void LoadLevel(Player.IntroTypes playerIntro, bool isFromLoader = false) =>
+        On.Celeste.Level.CallLoadLevel(this, playerIntro, isFromLoader, (self, intro, fromLoader) => self.Load(intro));
+
+    void Load(Player.IntroTypes intro) {
+        LevelData room = Session.LevelData;
+        Bounds = room.Bounds;
+        Add(SolidTiles = new SolidTiles(room));
+        Add(BgTiles = new BackgroundTiles(room));
+        foreach (EntityData data in room.Entities) AddEntity(data, room);
+        foreach (EntityData data in room.Triggers) AddEntity(data, room);
+        Player player = Player ?? (Player)Entities.ToAdd.Find(e => e is Player);
+        if (player == null) {
+            Vector2 spawn = Session.RespawnPoint is Vector2 at && Bounds.Contains(at) ? at
+                : room.Spawns.Count > 0 ? room.Spawns[0] : room.Position;
+            Session.RespawnPoint = spawn;
+            Add(player = new Player(spawn));
+        }
+        player.IntroType = intro;
+        Camera.Position = CameraFor(player);
+    }
+
+    void AddEntity(EntityData data, LevelData room) {
+        if (Everest.EntityTypes.TryGetValue(data.Name, out Type type))
+            Add((Entity)Activator.CreateInstance(type, data, room.Position));
+        else Logger.Log(LogLevel.Warn, "Level", "Skipped unknown entity " + data.Name + " in room " + room.Name);
+    }
+
+    // The room's non-Global entities leave; the player is placed at the other room's position + offset.
+    public void TeleportTo(Player player, string nextLevel, Player.IntroTypes introType, Vector2? offset = null) {
+        var leaving = new List<Entity>(Entities);
+        leaving.AddRange(Entities.ToAdd);
+        foreach (Entity e in leaving)
+            if (e != player && !e.TagCheck(Tags.Global)) Remove(e);
+        UpdateLists();
+        Session.Level = nextLevel;
+        Session.FirstLevel = false;
+        LevelData room = Session.LevelData;
+        player.Position = room.Position + (offset ?? (room.Spawns.Count > 0 ? room.Spawns[0] - room.Position : Vector2.Zero));
+        player.ZeroRemainderX();
+        player.ZeroRemainderY();
+        Session.RespawnPoint = player.Position;
+        LoadLevel(introType);
+    }
+
+    public override void Update() => On.Celeste.Level.CallUpdate(this, self => self.UpdateBody());
+
+    void UpdateBody() {
+        base.Update();
+        ShakeTimer = Math.Max(0f, ShakeTimer - Engine.DeltaTime);
+        Player player = Player;
+        if (player == null) return;
+        if (!InCutscene) Camera.Position = CameraFor(player);
+        EnforceBounds(player);
+    }
+
+    public void EnforceBounds(Player player) =>
+        On.Celeste.Level.CallEnforceBounds(this, player, (self, p) => self.KeepInBounds(p));
+
+    // Walls left, right and at the top; below the bottom the player dies.
+    void KeepInBounds(Player player) {
+        if (player.Dead) return;
+        if (player.Left < Bounds.Left) {
+            player.Left = Bounds.Left;
+            player.Speed.X = Math.Max(0f, player.Speed.X);
+        } else if (player.Right > Bounds.Right) {
+            player.Right = Bounds.Right;
+            player.Speed.X = Math.Min(0f, player.Speed.X);
+        }
+        if (player.Top < Bounds.Top) {
+            player.Top = Bounds.Top;
+            player.Speed.Y = Math.Max(0f, player.Speed.Y);
+        } else if (player.Top > Bounds.Bottom) player.Die(-Vector2.UnitY);
+    }
+
+    internal Vector2 CameraFor(Player player) {
+        Vector2 at = player.Center + CameraOffset - new Vector2(160f, 90f);
+        return new Vector2(MathHelper.Clamp(at.X, Bounds.Left, Math.Max(Bounds.Left, Bounds.Right - 320)),
+            MathHelper.Clamp(at.Y, Bounds.Top, Math.Max(Bounds.Top, Bounds.Bottom - 180)));
+    }
+
+    public void Shake(float time = 0.3f) => ShakeTimer = Math.Max(ShakeTimer, time);
+
+    // The stand-in never zooms.
+    public void ResetZoom() { }
+
+    public void CompleteArea(bool spotlightWipe = true, bool skipScreenWipe = false, bool skipCompleteScreen = false) =>
+        Completed = true;
+
+    // Gameplay at 320x180 through the camera, then HUD-tagged entities at 1920x1080.
+    public override void Render() {
+        float scale = Engine.Instance.GraphicsDevice.PresentationParameters.BackBufferWidth / 320f;
+        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp,
+            DepthStencilState.None, RasterizerState.CullNone, null, Camera.Matrix * Matrix.CreateScale(scale));
+        Entities.RenderExcept(Tags.HUD);
+        Draw.SpriteBatch.End();
+        HiresRenderer.BeginRender();
+        Entities.RenderOnly(Tags.HUD);
+        HiresRenderer.EndRender();
+    }
+}
+
+public class LevelLoader : Scene {
+    readonly Session session;
+    Level level;
+
+    public LevelLoader(Session session) => this.session = session;
+
+    public override void Update() {
+        if (level != null) return;
+        level = new Level(session);
+        level.LoadLevel(Player.IntroTypes.None, true);
+        Engine.Scene = level;
+    }
+}
+
+// Displacement, screen wipes: data only, there are no shaders.
+public class DisplacementRenderer {
+    public class Burst {
+        public Vector2 Position;
+        public float Duration, RadiusFrom, RadiusTo, Alpha;
+    }
+
+    public Burst AddBurst(Vector2 position, float duration, float radiusFrom, float radiusTo, float alpha = 1f,
+        Ease.Easer alphaEaser = null, Ease.Easer radiusEaser = null) =>
+        new() { Position = position, Duration = duration, RadiusFrom = radiusFrom, RadiusTo = radiusTo, Alpha = alpha };
+}
+
+public class ScreenWipe {
+    public bool Cancelled;
+
+    public void Cancel() => Cancelled = true;
+}
+
+// Tiles from a room's tile string: rows split by '\n', any char but '0' and ' ' is an 8x8 tile.
+public class SolidTiles : Solid {
+    public TileGrid Tiles;
+    public Grid Grid;
+
+    public SolidTiles(LevelData room) : base(room.Position, 0f, 0f, true) {
+        Depth = -10000;
+        Add(Tiles = BackgroundTiles.Build(room, room.Solids, Color.DimGray));
+        Collider = Grid = new Grid(Tiles.Tiles.Columns, Tiles.Tiles.Rows, 8f, 8f);
+        for (int x = 0; x < Tiles.Tiles.Columns; x++)
+            for (int y = 0; y < Tiles.Tiles.Rows; y++)
+                Grid[x, y] = Tiles.Tiles[x, y] != null;
+    }
+}
+
+public class BackgroundTiles : Entity {
+    public TileGrid Tiles;
+
+    public BackgroundTiles(LevelData room) : base(room.Position) {
+        Depth = 10000;
+        Collidable = false;
+        Add(Tiles = Build(room, room.Bg, new Color(40, 40, 56)));
+    }
+
+    internal static TileGrid Build(LevelData room, string tiles, Color color) {
+        Rectangle size = room.TileBounds;
+        var grid = new TileGrid(8, 8, size.Width, size.Height);
+        string[] rows = (tiles ?? "").Replace("\r", "").Split('\n');
+        MTexture tile = null;
+        for (int y = 0; y < Math.Min(rows.Length, size.Height); y++)
+            for (int x = 0; x < Math.Min(rows[y].Length, size.Width); x++)
+                if (rows[y][x] != '0' && rows[y][x] != ' ')
+                    grid.Tiles[x, y] = tile ??= new MTexture(VirtualContent.CreateTexture("tiles", 8, 8, color));
+        return grid;
+    }
+}

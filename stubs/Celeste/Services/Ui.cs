@@ -1,0 +1,69 @@
+// Stand-in for Celeste's chapter panel (with its On.Celeste hooks), save data and glitch effect value.
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Monocle;
+
+namespace Celeste {
+    public static class Glitch {
+        public static float Value;
+    }
+
+    public class SaveData {
+        public static SaveData Instance = new();
+        public readonly HashSet<AreaKey> HeartGems = new();
+
+        public bool RegisterHeartGem(AreaKey area) => HeartGems.Add(area);
+    }
+
+    // The chapter card: draws its area-select textures (named through _ModAreaselectTexture) in the title colours.
+    public class OuiChapterPanel : Entity {
+        public AreaData Data { get; set; }
+        public AreaKey Area { get; set; }
+        public AreaStats RealStats { get; set; }
+
+        public string _ModAreaselectTexture(string textureName) =>
+            On.Celeste.OuiChapterPanel.Call_ModAreaselectTexture(this, textureName, (self, name) => name);
+
+        public override void Render() => On.Celeste.OuiChapterPanel.CallRender(this, self => self.RenderCard());
+
+        void RenderCard() {
+            Color title = Data?.TitleBaseColor ?? Color.White, accent = Data?.TitleAccentColor ?? Color.White;
+            GFX.Gui[_ModAreaselectTexture("areaselect/cardtop")].Draw(Position);
+            GFX.Gui[_ModAreaselectTexture("areaselect/card")].Draw(Position + new Vector2(0f, 80f));
+            GFX.Gui[_ModAreaselectTexture("areaselect/title")].Draw(Position + new Vector2(0f, 10f), Vector2.Zero, title);
+            GFX.Gui[_ModAreaselectTexture("areaselect/accent")].Draw(Position + new Vector2(0f, 70f), Vector2.Zero, accent);
+        }
+    }
+}
+
+namespace On.Celeste {
+    // Hooks run last-added outermost, ending in the panel's own body.
+    public static class OuiChapterPanel {
+        public delegate string orig__ModAreaselectTexture(global::Celeste.OuiChapterPanel self, string textureName);
+        public delegate string hook__ModAreaselectTexture(orig__ModAreaselectTexture orig, global::Celeste.OuiChapterPanel self, string textureName);
+        public delegate void orig_Render(global::Celeste.OuiChapterPanel self);
+        public delegate void hook_Render(orig_Render orig, global::Celeste.OuiChapterPanel self);
+
+        public static event hook__ModAreaselectTexture _ModAreaselectTexture;
+        public static event hook_Render Render;
+
+        internal static string Call_ModAreaselectTexture(global::Celeste.OuiChapterPanel self, string textureName, orig__ModAreaselectTexture body) {
+            orig__ModAreaselectTexture call = body;
+            foreach (Delegate hook in _ModAreaselectTexture?.GetInvocationList() ?? Array.Empty<Delegate>()) {
+                orig__ModAreaselectTexture inner = call;
+                call = (s, t) => ((hook__ModAreaselectTexture)hook)(inner, s, t);
+            }
+            return call(self, textureName);
+        }
+
+        internal static void CallRender(global::Celeste.OuiChapterPanel self, orig_Render body) {
+            orig_Render call = body;
+            foreach (Delegate hook in Render?.GetInvocationList() ?? Array.Empty<Delegate>()) {
+                orig_Render inner = call;
+                call = s => ((hook_Render)hook)(inner, s);
+            }
+            call(self);
+        }
+    }
+}
