@@ -33,6 +33,10 @@ public static class Host {
             try {
                 Everest.Content.RootPath = RepoRoot();
                 game = new Celeste.Celeste { IsFixedTimeStep = false };
+                // A small back buffer without vsync keeps software rendering under Xvfb fast.
+                Engine.Graphics.PreferredBackBufferWidth = 320;
+                Engine.Graphics.PreferredBackBufferHeight = 180;
+                Engine.Graphics.SynchronizeWithVerticalRetrace = false;
                 game.RunOneFrame();
                 Module = new MountainModule();
                 Everest.Register(Module);
@@ -74,13 +78,10 @@ public static class Host {
         AreaData area = new() { ID = AreaData.Areas.Count, SID = "LastCelesteMountain/test", Mode = new[] { new ModeProperties() } };
         AreaData.Areas.Add(area);
         area.Mode[0].MapData = new MapData(new AreaKey(area.ID), path);
-        File.Delete(path);
         Session session = new(new AreaKey(area.ID)) { Level = room };
         Engine.Scene = new LevelLoader(session);
-        for (int i = 0; i < 3 && Engine.Scene is not Level; i++) Step();
-        Level level = (Level)Engine.Scene;
-        Step();
-        return level;
+        Assert.True(Until(() => Engine.Scene is Level level && level.Session == session && level.Tracker.GetEntity<Player>() != null, 1f));
+        return (Level)Engine.Scene;
     }
 
     public static void Step(int frames = 1) {

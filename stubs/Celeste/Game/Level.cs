@@ -77,7 +77,6 @@ public class Level : Scene {
         Player player = Player;
         if (player == null) return;
         if (!InCutscene) Camera.Position = CameraFor(player);
-        EnforceBounds(player);
     }
 
     public void EnforceBounds(Player player) =>

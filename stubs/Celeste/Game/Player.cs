@@ -98,6 +98,7 @@ public class Player : Actor {
             Speed.Y = Calc.Approach(Speed.Y, MaxFall, Gravity * Engine.DeltaTime);
         MoveH(Speed.X * Engine.DeltaTime, _ => Speed.X = 0f);
         MoveV(Speed.Y * Engine.DeltaTime, _ => Speed.Y = 0f);
+        (Scene as Level)?.EnforceBounds(this);
         if (state == StNormal || state == StDummy && DummyAutoAnimate)
             Sprite.Play(OnGround && Speed.X != 0f ? "walk" : "idle");
         Sprite.Scale.X = Math.Abs(Sprite.Scale.X) * (int)Facing;
