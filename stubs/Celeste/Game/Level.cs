@@ -19,6 +19,7 @@ public class Level : Scene {
     public ScreenWipe Wipe;
     public SolidTiles SolidTiles;
     public BackgroundTiles BgTiles;
+    RenderTarget2D gameplay;
 
     public Level(Session session) => Session = session;
 
@@ -113,15 +114,29 @@ public class Level : Scene {
         Completed = true;
 
     // Gameplay at 320x180 through the camera, then HUD-tagged entities at 1920x1080.
+    // Gameplay is drawn at 320x180 and scaled up to the back buffer; the HUD is drawn over it at 1920x1080.
     public override void Render() {
-        float scale = Engine.Instance.GraphicsDevice.PresentationParameters.BackBufferWidth / 320f;
+        GraphicsDevice device = Engine.Instance.GraphicsDevice;
+        gameplay ??= new RenderTarget2D(device, 320, 180);
+        device.SetRenderTarget(gameplay);
+        device.Clear(Color.Black);
         Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp,
-            DepthStencilState.None, RasterizerState.CullNone, null, Camera.Matrix * Matrix.CreateScale(scale));
+            DepthStencilState.None, RasterizerState.CullNone, null, Camera.Matrix);
         Entities.RenderExcept(Tags.HUD);
+        Draw.SpriteBatch.End();
+        device.SetRenderTarget(null);
+        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.PointClamp, null, null);
+        Draw.SpriteBatch.Draw(gameplay, new Rectangle(0, 0, device.PresentationParameters.BackBufferWidth,
+            device.PresentationParameters.BackBufferHeight), Color.White);
         Draw.SpriteBatch.End();
         HiresRenderer.BeginRender();
         Entities.RenderOnly(Tags.HUD);
         HiresRenderer.EndRender();
+    }
+
+    public override void End() {
+        base.End();
+        gameplay?.Dispose();
     }
 }
 
