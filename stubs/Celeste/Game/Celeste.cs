@@ -22,8 +22,6 @@ public static class Tags {
     public static readonly BitTag HUD = new("hud");
     public static readonly BitTag TransitionUpdate = new("transitionUpdate");
     public static readonly BitTag PauseUpdate = new("pauseUpdate");
-    public static readonly BitTag FrozenUpdate = new("frozenUpdate");
-    public static readonly BitTag Persistent = new("persistent");
 }
 
 public static class HiresRenderer {

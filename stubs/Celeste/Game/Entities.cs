@@ -9,12 +9,7 @@ namespace Celeste;
 
 [Tracked(true)]
 public class Solid : Entity {
-    public bool Safe;
-
-    public Solid(Vector2 position, float width, float height, bool safe) : base(position) {
-        Collider = new Hitbox(width, height);
-        Safe = safe;
-    }
+    public Solid(Vector2 position, float width, float height, bool safe) : base(position) => Collider = new Hitbox(width, height);
 
     // Nothing is attached to solids in the stand-in.
     public void DestroyStaticMovers() { }
@@ -22,15 +17,12 @@ public class Solid : Entity {
 
 [Tracked(true)]
 public class Trigger : Entity {
-    public bool Triggered;
-
     public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset) {
         Collider = new Hitbox(data.Width, data.Height);
         Visible = false;
     }
 
     public virtual void OnEnter(Player player) { }
-    public virtual void OnStay(Player player) { }
     public virtual void OnLeave(Player player) { }
 }
 

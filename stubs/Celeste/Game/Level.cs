@@ -14,7 +14,6 @@ public class Level : Scene {
     public Vector2 CameraOffset;
     public Rectangle Bounds;
     public bool InCutscene, Transitioning, Completed;
-    public float ShakeTimer;
     public DisplacementRenderer Displacement = new();
     public ScreenWipe Wipe;
     public SolidTiles SolidTiles;
@@ -74,7 +73,6 @@ public class Level : Scene {
 
     void UpdateBody() {
         base.Update();
-        ShakeTimer = Math.Max(0f, ShakeTimer - Engine.DeltaTime);
         Player player = Player;
         if (player == null) return;
         if (!InCutscene) Camera.Position = CameraFor(player);
@@ -105,7 +103,7 @@ public class Level : Scene {
             MathHelper.Clamp(at.Y, Bounds.Top, Math.Max(Bounds.Top, Bounds.Bottom - 180)));
     }
 
-    public void Shake(float time = 0.3f) => ShakeTimer = Math.Max(ShakeTimer, time);
+    public void Shake(float time = 0.3f) { }
 
     // The stand-in never zooms.
     public void ResetZoom() { }
@@ -154,36 +152,28 @@ public class LevelLoader : Scene {
     }
 }
 
-// Displacement, screen wipes: data only, there are no shaders.
+// Displacement, screen wipes: nothing happens, there are no shaders.
 public class DisplacementRenderer {
-    public class Burst {
-        public Vector2 Position;
-        public float Duration, RadiusFrom, RadiusTo, Alpha;
-    }
-
-    public Burst AddBurst(Vector2 position, float duration, float radiusFrom, float radiusTo, float alpha = 1f,
-        Ease.Easer alphaEaser = null, Ease.Easer radiusEaser = null) =>
-        new() { Position = position, Duration = duration, RadiusFrom = radiusFrom, RadiusTo = radiusTo, Alpha = alpha };
+    public void AddBurst(Vector2 position, float duration, float radiusFrom, float radiusTo, float alpha = 1f,
+        Ease.Easer alphaEaser = null, Ease.Easer radiusEaser = null) { }
 }
 
 public class ScreenWipe {
-    public bool Cancelled;
-
-    public void Cancel() => Cancelled = true;
+    public void Cancel() { }
 }
 
 // Tiles from a room's tile string: rows split by '\n', any char but '0' and ' ' is an 8x8 tile.
 public class SolidTiles : Solid {
     public TileGrid Tiles;
-    public Grid Grid;
 
     public SolidTiles(LevelData room) : base(room.Position, 0f, 0f, true) {
         Depth = -10000;
         Add(Tiles = BackgroundTiles.Build(room, room.Solids, Color.DimGray));
-        Collider = Grid = new Grid(Tiles.Tiles.Columns, Tiles.Tiles.Rows, 8f, 8f);
+        var grid = new Grid(Tiles.Tiles.Columns, Tiles.Tiles.Rows, 8f, 8f);
+        Collider = grid;
         for (int x = 0; x < Tiles.Tiles.Columns; x++)
             for (int y = 0; y < Tiles.Tiles.Rows; y++)
-                Grid[x, y] = Tiles.Tiles[x, y] != null;
+                grid[x, y] = Tiles.Tiles[x, y] != null;
     }
 }
 

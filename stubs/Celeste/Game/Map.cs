@@ -17,14 +17,11 @@ static class MapValues {
 // Little-endian; strings as BinaryWriter writes them; names and attribute keys through a lookup table.
 public static class BinaryPacker {
     public class Element {
-        public string Package;
         public string Name;
         public Dictionary<string, object> Attributes = new();
         public List<Element> Children = new();
 
-        public bool HasAttr(string name) => Attributes.ContainsKey(name);
         public string Attr(string name, string defaultValue = "") => MapValues.Get(Attributes, name, defaultValue);
-        public bool AttrBool(string name, bool defaultValue = false) => MapValues.Get(Attributes, name, defaultValue);
         public int AttrInt(string name, int defaultValue = 0) => MapValues.Get(Attributes, name, defaultValue);
         public float AttrFloat(string name, float defaultValue = 0f) => MapValues.Get(Attributes, name, defaultValue);
     }
@@ -32,12 +29,10 @@ public static class BinaryPacker {
     public static Element FromBinary(string path) {
         using var reader = new BinaryReader(File.OpenRead(path));
         if (reader.ReadString() != "CELESTE MAP") throw new InvalidDataException("Not a Celeste map: " + path);
-        string package = reader.ReadString();
+        reader.ReadString();
         var lookup = new string[reader.ReadInt16()];
         for (int i = 0; i < lookup.Length; i++) lookup[i] = reader.ReadString();
-        Element root = Read(reader, lookup);
-        root.Package = package;
-        return root;
+        return Read(reader, lookup);
     }
 
     static Element Read(BinaryReader reader, string[] lookup) {
@@ -198,14 +193,12 @@ public class LevelData {
 }
 
 public class MapData {
-    public AreaKey Area;
     public string Filepath;
     public bool DetectedHeartGem;
     public List<LevelData> Levels = new();
     public List<EntityData> Goldenberries = new();
 
     public MapData(AreaKey area, string filepath) {
-        Area = area;
         Filepath = filepath;
         foreach (BinaryPacker.Element child in BinaryPacker.FromBinary(filepath).Children)
             if (child.Name == "levels")
@@ -219,7 +212,7 @@ public class MapData {
     public LevelData Get(string name) => Levels.Find(room => room.Name == name);
 }
 
-public enum AreaMode { Normal, BSide, CSide }
+public enum AreaMode { Normal, BSide }
 
 public struct AreaKey {
     public int ID;

@@ -9,10 +9,7 @@ namespace Celeste;
 
 public enum Facings { Left = -1, Right = 1 }
 
-public struct CollisionData {
-    public Vector2 Direction;
-    public Solid Hit;
-}
+public struct CollisionData { }
 
 // Moves by whole pixels, keeping the fraction, and stops at Solids.
 public class Actor : Entity {
@@ -35,7 +32,7 @@ public class Actor : Entity {
             Solid hit = CollideFirst<Solid>(Position + step);
             if (hit != null) {
                 rest = 0f;
-                onCollide?.Invoke(new CollisionData { Direction = step, Hit = hit });
+                onCollide?.Invoke(new CollisionData());
                 return true;
             }
             Position += step;
@@ -110,14 +107,8 @@ public class Player : Actor {
         foreach (Entity e in Scene.Tracker.GetEntities<Trigger>().ToArray()) {
             var trigger = (Trigger)e;
             if (!Dead && CollideCheck(trigger)) {
-                if (triggers.Add(trigger)) {
-                    trigger.Triggered = true;
-                    trigger.OnEnter(this);
-                } else trigger.OnStay(this);
-            } else if (triggers.Remove(trigger)) {
-                trigger.Triggered = false;
-                trigger.OnLeave(this);
-            }
+                if (triggers.Add(trigger)) trigger.OnEnter(this);
+            } else if (triggers.Remove(trigger)) trigger.OnLeave(this);
         }
         triggers.RemoveWhere(t => t.Scene != Scene);
     }
@@ -216,7 +207,5 @@ public class BloomPoint : Component {
 }
 
 public class CustomBloom : Component {
-    public Action OnRenderBloom;
-
-    public CustomBloom(Action onRenderBloom) : base(false, false) => OnRenderBloom = onRenderBloom;
+    public CustomBloom(Action onRenderBloom) : base(false, false) { }
 }

@@ -36,10 +36,6 @@ public static class Calc {
 public static class Ease {
     public delegate float Easer(float t);
 
-    public static readonly Easer Linear = t => t;
-    public static readonly Easer SineIn = t => 1 - (float)Math.Cos(t * MathHelper.PiOver2);
-    public static readonly Easer SineOut = t => (float)Math.Sin(t * MathHelper.PiOver2);
     public static readonly Easer SineInOut = t => (1 - (float)Math.Cos(t * MathHelper.Pi)) / 2;
-    public static readonly Easer CubeIn = t => t * t * t;
     public static readonly Easer CubeOut = t => 1 - (1 - t) * (1 - t) * (1 - t);
 }

@@ -9,26 +9,20 @@ public abstract class Collider {
 
     public Entity Entity { get; internal set; }
 
-    public abstract float Width { get; set; }
-    public abstract float Height { get; set; }
+    public abstract float Width { get; }
+    public abstract float Height { get; }
     public abstract float Left { get; }
     public abstract float Top { get; }
-    public float Right => Left + Width;
-    public float Bottom => Top + Height;
-    public Vector2 Center => new(Left + Width / 2, Top + Height / 2);
 
     public Vector2 AbsolutePosition => (Entity?.Position ?? Vector2.Zero) + Position;
     public float AbsoluteLeft => (Entity?.X ?? 0) + Left;
     public float AbsoluteTop => (Entity?.Y ?? 0) + Top;
     public float AbsoluteRight => AbsoluteLeft + Width;
     public float AbsoluteBottom => AbsoluteTop + Height;
-    public Rectangle Bounds => new((int)Math.Floor(AbsoluteLeft), (int)Math.Floor(AbsoluteTop), (int)Math.Ceiling(Width), (int)Math.Ceiling(Height));
 
     public abstract bool Collide(Vector2 point);
     internal abstract bool CollideRect(float x, float y, float width, float height);
     internal abstract bool CollideCircle(Vector2 center, float radius);
-
-    public bool Collide(Rectangle rect) => CollideRect(rect.X, rect.Y, rect.Width, rect.Height);
 
     public virtual bool Collide(Collider other) => other switch {
         Hitbox h => CollideRect(h.AbsoluteLeft, h.AbsoluteTop, h.Width, h.Height),
@@ -51,8 +45,8 @@ public class Hitbox : Collider {
         Position = new Vector2(x, y);
     }
 
-    public override float Width { get; set; }
-    public override float Height { get; set; }
+    public override float Width { get; }
+    public override float Height { get; }
     public override float Left => Position.X;
     public override float Top => Position.Y;
 
@@ -74,8 +68,8 @@ public class Circle : Collider {
         Position = new Vector2(x, y);
     }
 
-    public override float Width { get => Radius * 2; set => Radius = value / 2; }
-    public override float Height { get => Radius * 2; set => Radius = value / 2; }
+    public override float Width => Radius * 2;
+    public override float Height => Radius * 2;
     public override float Left => Position.X - Radius;
     public override float Top => Position.Y - Radius;
 
@@ -102,8 +96,8 @@ public class Grid : Collider {
     public float CellHeight { get; }
     public int CellsX => cells.GetLength(0);
     public int CellsY => cells.GetLength(1);
-    public override float Width { get => CellsX * CellWidth; set => throw new NotSupportedException(); }
-    public override float Height { get => CellsY * CellHeight; set => throw new NotSupportedException(); }
+    public override float Width => CellsX * CellWidth;
+    public override float Height => CellsY * CellHeight;
     public override float Left => Position.X;
     public override float Top => Position.Y;
 

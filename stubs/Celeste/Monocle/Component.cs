@@ -13,11 +13,8 @@ public class Component {
     }
 
     public Entity Entity { get; internal set; }
-    public Scene Scene => Entity?.Scene;
 
-    public virtual void Added(Entity entity) { }
     public virtual void Removed(Entity entity) { }
-    public virtual void EntityAdded(Scene scene) { }
     public virtual void EntityRemoved(Scene scene) { }
     public virtual void Update() { }
     public virtual void Render() { }

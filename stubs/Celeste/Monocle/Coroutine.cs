@@ -10,12 +10,10 @@ public class Coroutine : Component {
     private float wait;
     public bool RemoveOnComplete;
 
-    public Coroutine(IEnumerator routine, bool removeOnComplete = true) : base(true, false) {
+    public Coroutine(IEnumerator routine, bool removeOnComplete = true) : base(routine != null, false) {
         RemoveOnComplete = removeOnComplete;
-        Replace(routine);
+        if (routine != null) routines.Push(routine);
     }
-
-    public bool Finished { get; private set; }
 
     public override void Update() {
         if (wait > 0) {
@@ -41,22 +39,7 @@ public class Coroutine : Component {
             }
             return;
         }
-        Finished = true;
         Active = false;
         if (RemoveOnComplete) RemoveSelf();
-    }
-
-    public void Replace(IEnumerator routine) {
-        routines.Clear();
-        wait = 0;
-        Finished = routine == null;
-        Active = routine != null;
-        if (routine != null) routines.Push(routine);
-    }
-
-    public void Cancel() {
-        routines.Clear();
-        Finished = true;
-        Active = false;
     }
 }

@@ -20,8 +20,6 @@ public static class Draw {
         SpriteBatch.Draw(Pixel.Texture.Texture, new Vector2(x, y), Pixel.ClipRect, color, 0, Vector2.Zero,
             new Vector2(width, height), SpriteEffects.None, 0);
 
-    public static void Rect(Rectangle rect, Color color) => Rect(rect.X, rect.Y, rect.Width, rect.Height, color);
-
     public static void HollowRect(float x, float y, float width, float height, Color color) {
         Rect(x, y, width, 1, color);
         Rect(x, y + height - 1, width, 1, color);

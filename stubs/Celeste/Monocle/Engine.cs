@@ -13,7 +13,6 @@ public class Engine : Game {
     public Engine(int width, int height, int windowWidth, int windowHeight, string windowTitle) {
         Instance = this;
         Width = width;
-        Height = height;
         Graphics = new GraphicsDeviceManager(this) {
             PreferredBackBufferWidth = windowWidth,
             PreferredBackBufferHeight = windowHeight
@@ -26,7 +25,6 @@ public class Engine : Game {
     public static Engine Instance { get; private set; }
     public static GraphicsDeviceManager Graphics { get; private set; }
     public static int Width { get; private set; }
-    public static int Height { get; private set; }
     public static float DeltaTime { get; private set; }
     public static float RawDeltaTime { get; private set; }
 
@@ -50,14 +48,12 @@ public class Engine : Game {
         MInput.Update();
         if (FreezeTimer > 0) FreezeTimer = Math.Max(FreezeTimer - RawDeltaTime, 0);
         else if (scene != null) {
-            scene.BeforeUpdate();
             scene.Update();
             scene.AfterUpdate();
         }
         if (nextScene != scene) {
             scene?.End();
             scene = nextScene;
-            scene?.Begin();
         }
         base.Update(gameTime);
     }
@@ -65,11 +61,7 @@ public class Engine : Game {
     protected override void Draw(GameTime gameTime) {
         updated = false;
         GraphicsDevice.Clear(Color.Black);
-        if (scene != null) {
-            scene.BeforeRender();
-            scene.Render();
-            scene.AfterRender();
-        }
+        scene?.Render();
         base.Draw(gameTime);
     }
 }

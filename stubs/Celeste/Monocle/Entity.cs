@@ -54,13 +54,9 @@ public class Entity {
     public float CenterX { get => Left + Width / 2; set => Left = value - Width / 2; }
     public float CenterY { get => Top + Height / 2; set => Top = value - Height / 2; }
     public Vector2 Center { get => new(CenterX, CenterY); set { CenterX = value.X; CenterY = value.Y; } }
-    public Vector2 TopCenter => new(CenterX, Top);
     public Vector2 BottomCenter => new(CenterX, Bottom);
 
-    public virtual void Added(Scene scene) {
-        Scene = scene;
-        foreach (Component c in Components) c.EntityAdded(scene);
-    }
+    public virtual void Added(Scene scene) => Scene = scene;
 
     public virtual void Removed(Scene scene) {
         foreach (Component c in Components) c.EntityRemoved(scene);
@@ -85,14 +81,11 @@ public class Entity {
     public T SceneAs<T>() where T : Scene => Scene as T;
 
     public bool TagCheck(int tag) => (Tag & tag) != 0;
-    public void AddTag(int tag) => Tag |= tag;
-    public void RemoveTag(int tag) => Tag &= ~tag;
 
     public bool CollideCheck(Entity other) =>
         other != this && other != null && other.Collidable && collider != null && other.collider != null && collider.Collide(other.collider);
 
     public bool CollidePoint(Vector2 point) => collider != null && collider.Collide(point);
-    public bool CollideRect(Rectangle rect) => collider != null && collider.Collide(rect);
 
     public T CollideFirst<T>() where T : Entity {
         if (Scene == null) return null;
@@ -100,8 +93,6 @@ public class Entity {
             if (CollideCheck(e)) return (T)e;
         return null;
     }
-
-    public bool CollideCheck<T>() where T : Entity => CollideFirst<T>() != null;
 
     public T CollideFirst<T>(Vector2 at) where T : Entity {
         Vector2 old = Position;
@@ -112,14 +103,6 @@ public class Entity {
     }
 
     public bool CollideCheck<T>(Vector2 at) where T : Entity => CollideFirst<T>(at) != null;
-
-    public List<Entity> CollideAll<T>() where T : Entity {
-        var hits = new List<Entity>();
-        if (Scene != null)
-            foreach (Entity e in Scene.Tracker.GetEntities<T>())
-                if (CollideCheck(e)) hits.Add(e);
-        return hits;
-    }
 }
 
 public class ComponentList : IEnumerable<Component> {
@@ -128,14 +111,11 @@ public class ComponentList : IEnumerable<Component> {
 
     public ComponentList(Entity entity) => this.entity = entity;
 
-    public int Count => components.Count;
-
     public void Add(Component component) {
         if (component == null || components.Contains(component)) return;
         component.Entity?.Remove(component);
         components.Add(component);
         component.Entity = entity;
-        component.Added(entity);
         entity.Scene?.Tracker.ComponentAdded(component);
     }
 

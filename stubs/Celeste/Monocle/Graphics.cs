@@ -8,12 +8,8 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Monocle;
 
 public class VirtualTexture {
-    public VirtualTexture(Texture2D texture, string name = null) {
-        Texture = texture;
-        Name = name;
-    }
+    public VirtualTexture(Texture2D texture) => Texture = texture;
 
-    public string Name { get; }
     public Texture2D Texture { get; private set; }
     public Texture2D Texture_Safe => Texture;
     public int Width => Texture.Width;
@@ -31,7 +27,7 @@ public static class VirtualContent {
         var data = new Color[width * height];
         Array.Fill(data, color);
         texture.SetData(data);
-        return new VirtualTexture(texture, name);
+        return new VirtualTexture(texture);
     }
 }
 
@@ -53,7 +49,6 @@ public class MTexture {
     public Vector2 DrawOffset { get; private set; }
     public int Width { get; private set; }
     public int Height { get; private set; }
-    public string AtlasPath { get; internal set; }
     public Vector2 Center => new(Width / 2f, Height / 2f);
 
     // x, y, width, height are in frame space (DrawOffset included).
@@ -70,9 +65,7 @@ public class MTexture {
     }
 
     public void Draw(Vector2 position) => Draw(position, Vector2.Zero, Color.White, Vector2.One, 0);
-    public void Draw(Vector2 position, Vector2 origin) => Draw(position, origin, Color.White, Vector2.One, 0);
     public void Draw(Vector2 position, Vector2 origin, Color color) => Draw(position, origin, color, Vector2.One, 0);
-    public void Draw(Vector2 position, Vector2 origin, Color color, float scale) => Draw(position, origin, color, new Vector2(scale), 0);
     public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale) => Draw(position, origin, color, scale, 0);
 
     public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation, SpriteEffects flip = SpriteEffects.None) {
@@ -80,8 +73,6 @@ public class MTexture {
         Monocle.Draw.SpriteBatch.Draw(Texture.Texture, position, ClipRect, color, rotation, origin - DrawOffset, scale, flip, 0);
     }
 
-    public void DrawCentered(Vector2 position) => Draw(position, Center, Color.White, Vector2.One, 0);
-    public void DrawCentered(Vector2 position, Color color) => Draw(position, Center, color, Vector2.One, 0);
     public void DrawCentered(Vector2 position, Color color, float scale) => Draw(position, Center, color, new Vector2(scale), 0);
     public void DrawCentered(Vector2 position, Color color, float scale, float rotation) => Draw(position, Center, color, new Vector2(scale), rotation);
     public void DrawCentered(Vector2 position, Color color, Vector2 scale, float rotation) => Draw(position, Center, color, scale, rotation);
@@ -103,7 +94,7 @@ public class Atlas {
                 string key = Path.ChangeExtension(Path.GetRelativePath(dir, file), null).Replace('\\', '/');
                 using FileStream stream = File.OpenRead(file);
                 Texture2D texture = Texture2D.FromStream(device, stream, DefaultColorProcessors.PremultiplyAlpha);
-                atlas.textures[key] = new MTexture(new VirtualTexture(texture, key)) { AtlasPath = key };
+                atlas.textures[key] = new MTexture(new VirtualTexture(texture));
             }
         }
         return atlas;
@@ -194,7 +185,6 @@ public class Sprite : Image {
     private string path;
     private Animation current;
     private float timer;
-    public float Rate = 1;
 
     public Sprite(Atlas atlas, string path) : base(null) {
         Active = true;
@@ -203,7 +193,6 @@ public class Sprite : Image {
     }
 
     public string CurrentAnimationID { get; private set; } = "";
-    public string LastAnimationID { get; private set; } = "";
     public int CurrentAnimationFrame { get; private set; }
     public bool Animating { get; private set; }
 
@@ -216,8 +205,6 @@ public class Sprite : Image {
         Animating = false;
         Texture = null;
     }
-
-    public bool Has(string id) => animations.ContainsKey(id);
 
     public void AddLoop(string id, string path, float delay, params int[] frames) => Add(id, path, delay, id, frames);
 
@@ -239,18 +226,11 @@ public class Sprite : Image {
             Celeste.Mod.Logger.Log(Celeste.Mod.LogLevel.Error, "Sprite", "No animation " + id + " in " + path);
             return;
         }
-        LastAnimationID = CurrentAnimationID;
         CurrentAnimationID = id;
         current = anim;
         timer = 0;
         Animating = anim.Delay > 0 && anim.Frames.Length > 0;
         SetFrame(randomizeFrame && anim.Frames.Length > 0 ? Calc.Random.Next(anim.Frames.Length) : 0);
-    }
-
-    public void Stop() {
-        Animating = false;
-        current = null;
-        CurrentAnimationID = "";
     }
 
     private void SetFrame(int frame) {
@@ -260,7 +240,7 @@ public class Sprite : Image {
 
     public override void Update() {
         if (!Animating) return;
-        timer += Engine.DeltaTime * Rate;
+        timer += Engine.DeltaTime;
         while (Animating && timer >= current.Delay) {
             timer -= current.Delay;
             int next = CurrentAnimationFrame + 1;
@@ -275,16 +255,8 @@ public class Sprite : Image {
 public class VirtualMap<T> {
     private readonly T[,] cells;
 
-    public VirtualMap(int columns, int rows, T emptyValue = default) {
-        cells = new T[columns, rows];
-        EmptyValue = emptyValue;
-        if (!Equals(emptyValue, default(T)))
-            for (int x = 0; x < columns; x++)
-                for (int y = 0; y < rows; y++)
-                    cells[x, y] = emptyValue;
-    }
+    public VirtualMap(int columns, int rows) => cells = new T[columns, rows];
 
-    public T EmptyValue { get; }
     public int Columns => cells.GetLength(0);
     public int Rows => cells.GetLength(1);
 
@@ -293,7 +265,7 @@ public class VirtualMap<T> {
         set => cells[x, y] = value;
     }
 
-    public T SafeCheck(int x, int y) => x >= 0 && y >= 0 && x < Columns && y < Rows ? cells[x, y] : EmptyValue;
+    public T SafeCheck(int x, int y) => x >= 0 && y >= 0 && x < Columns && y < Rows ? cells[x, y] : default;
 }
 
 public class TileGrid : Component {
@@ -320,9 +292,7 @@ public class TileGrid : Component {
 public class PixelFont {
     private readonly PixelFontSize size = new();
 
-    public PixelFont(string face) => Face = face;
-
-    public string Face { get; }
+    public PixelFont(string face) { }
     public PixelFontSize Get(float size) => this.size;
 }
 

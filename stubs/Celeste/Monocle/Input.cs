@@ -8,11 +8,9 @@ namespace Monocle;
 public static class MInput {
     internal static readonly List<VirtualInput> Inputs = new();
 
-    public static KeyboardState KeyboardState { get; private set; }
-
     public static void Update() {
-        KeyboardState = Keyboard.GetState();
-        foreach (VirtualInput input in Inputs) input.Update(KeyboardState);
+        KeyboardState keyboard = Keyboard.GetState();
+        foreach (VirtualInput input in Inputs) input.Update(keyboard);
     }
 }
 
@@ -30,7 +28,6 @@ public class VirtualButton : VirtualInput {
 
     public bool Check => down;
     public bool Pressed => down && !wasDown && !consumed;
-    public bool Released => !down && wasDown;
 
     public void ConsumePress() => consumed = true;
 

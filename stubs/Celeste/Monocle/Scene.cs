@@ -20,13 +20,9 @@ public class Scene {
     public Tracker Tracker { get; }
     public EntityList Entities { get; }
 
-    public virtual void Begin() { }
-
     public virtual void End() {
         foreach (Entity e in Entities.ToArray()) e.SceneEnd(this);
     }
-
-    public virtual void BeforeUpdate() { }
 
     public virtual void Update() {
         TimeActive += Engine.DeltaTime;
@@ -41,8 +37,6 @@ public class Scene {
         actions?.Invoke();
     }
 
-    public virtual void BeforeRender() { }
-
     public virtual void Render() {
         float scale = Engine.Instance.GraphicsDevice.PresentationParameters.BackBufferWidth / (float)Engine.Width;
         Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null,
@@ -50,8 +44,6 @@ public class Scene {
         Entities.RenderExcept(0);
         Draw.SpriteBatch.End();
     }
-
-    public virtual void AfterRender() { }
 
     public void Add(Entity entity) => Entities.Add(entity);
     public void Remove(Entity entity) => Entities.Remove(entity);
@@ -67,12 +59,6 @@ public class Scene {
     }
 
     public bool CollideCheck<T>(Vector2 point) where T : Entity => CollideFirst<T>(point) != null;
-
-    public bool CollideCheck<T>(Rectangle rect) where T : Entity {
-        foreach (Entity e in Tracker.GetEntities<T>())
-            if (e.Collidable && e.CollideRect(rect)) return true;
-        return false;
-    }
 }
 
 public class EntityList : IEnumerable<Entity> {
@@ -86,7 +72,6 @@ public class EntityList : IEnumerable<Entity> {
     public Scene Scene { get; }
     public List<Entity> ToAdd { get; } = new();
     public List<Entity> ToRemove { get; } = new();
-    public int Count => entities.Count;
 
     public void Add(Entity entity) {
         if (!current.Contains(entity) && !ToAdd.Contains(entity)) ToAdd.Add(entity);
@@ -138,7 +123,6 @@ public class EntityList : IEnumerable<Entity> {
             if (e.Active && e.Scene == Scene) e.Update();
     }
 
-    public void Render() => RenderWhere(e => true);
     public void RenderOnly(int tagMask) => RenderWhere(e => e.TagCheck(tagMask));
     public void RenderExcept(int tagMask) => RenderWhere(e => !e.TagCheck(tagMask));
 
@@ -158,11 +142,9 @@ public class BitTag {
 
     public BitTag(string name) {
         if (count >= 32) throw new InvalidOperationException("At most 32 tags");
-        Name = name;
         Value = 1 << count++;
     }
 
-    public string Name { get; }
     public int Value { get; }
 
     public static implicit operator int(BitTag tag) => tag.Value;

@@ -83,9 +83,4 @@ public class Tracker {
                 if (c is T) found.Add(c);
         return found;
     }
-
-    public T GetComponent<T>() where T : Component {
-        List<Component> list = GetComponents<T>();
-        return list.Count > 0 ? (T)list[0] : null;
-    }
 }

@@ -23,7 +23,7 @@ public static class Audio {
     }
 
     public static EventInstance CreateInstance(string path, Vector2? position = null) =>
-        string.IsNullOrEmpty(path) ? null : new EventInstance(path) { Position = position };
+        string.IsNullOrEmpty(path) ? null : new EventInstance(path);
 
     public static EventInstance Play(string path, Vector2 position) {
         EventInstance instance = CreateInstance(path, position);
@@ -43,9 +43,7 @@ public static class Audio {
     public static void Stop(EventInstance instance, bool allowFadeOut = true) =>
         instance?.stop(allowFadeOut ? STOP_MODE.ALLOWFADEOUT : STOP_MODE.IMMEDIATE);
 
-    public static void Position(EventInstance instance, Vector2 position) {
-        if (instance != null) instance.Position = position;
-    }
+    public static void Position(EventInstance instance, Vector2 position) { }
 
     public static bool SetMusic(string path, bool startPlaying = true, bool allowFadeOut = true) {
         if (path == CurrentMusic) return false;

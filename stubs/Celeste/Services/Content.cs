@@ -40,7 +40,6 @@ public static class GFX {
 }
 
 public class Language {
-    public string Id { get; init; }
     public string FontFace { get; init; }
     public float FontFaceSize { get; init; }
 }
@@ -50,8 +49,8 @@ public static class Dialog {
     static Dictionary<string, string> texts;
 
     public static readonly Dictionary<string, Language> Languages = new() {
-        ["english"] = new Language { Id = "english", FontFace = "Latin", FontFaceSize = 64f },
-        ["schinese"] = new Language { Id = "schinese", FontFace = "CJK", FontFaceSize = 64f }
+        ["english"] = new Language { FontFace = "Latin", FontFaceSize = 64f },
+        ["schinese"] = new Language { FontFace = "CJK", FontFaceSize = 64f }
     };
 
     public static string Get(string key) {

@@ -22,25 +22,21 @@ public class ButtonBinding {
     public readonly VirtualButton Button;
     public ButtonBinding(params Keys[] keys) { Button = new VirtualButton(keys); }
     public bool Pressed => Button.Pressed;
-    public bool Check => Button.Check;
     public void ConsumePress() => Button.ConsumePress();
 }
 
 [AttributeUsage(AttributeTargets.Property)]
 public class DefaultButtonBindingAttribute : Attribute {
-    public readonly Buttons Button;
     public readonly Keys Key;
-    public DefaultButtonBindingAttribute(Buttons button, Keys key) { Button = button; Key = key; }
+    public DefaultButtonBindingAttribute(Buttons button, Keys key) { Key = key; }
 }
 
 public static class Everest {
-    public static readonly List<EverestModule> Modules = new();
     public static readonly Dictionary<string, Type> EntityTypes = new();
 
     static Everest() { AddEntities(typeof(Everest).Assembly); }
 
     public static void Register(EverestModule module) {
-        Modules.Add(module);
         if (module.SettingsType != null) {
             module._Settings = (EverestModuleSettings)Activator.CreateInstance(module.SettingsType);
             foreach (PropertyInfo property in module.SettingsType.GetProperties()) {
@@ -55,7 +51,6 @@ public static class Everest {
 
     public static void Unregister(EverestModule module) {
         module.Unload();
-        Modules.Remove(module);
     }
 
     static void AddEntities(Assembly assembly) {
@@ -85,15 +80,8 @@ public class ModAsset {
     public byte[] Data => data ??= File.ReadAllBytes(FilePath);
 }
 
-public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+public enum LogLevel { Warn, Error }
 
 public static class Logger {
-    public static readonly List<string> Lines = new();
-
-    public static void Log(LogLevel level, string tag, string message) {
-        string line = "[" + tag + "] " + message;
-        Console.Error.WriteLine(line);
-        Lines.Add(line);
-        if (Lines.Count > 200) Lines.RemoveAt(0);
-    }
+    public static void Log(LogLevel level, string tag, string message) => Console.Error.WriteLine("[" + tag + "] " + message);
 }

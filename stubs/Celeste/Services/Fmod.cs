@@ -4,14 +4,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using Microsoft.Xna.Framework;
 using NLayer;
 
 namespace FMOD {
     public enum RESULT { OK, ERR_FORMAT, ERR_INVALID_HANDLE, ERR_INVALID_PARAM, ERR_INVALID_POSITION }
 
     [Flags]
-    public enum MODE : uint { DEFAULT = 0, LOOP_OFF = 0x1, LOOP_NORMAL = 0x2, _2D = 0x8, OPENMEMORY = 0x800 }
+    public enum MODE : uint { LOOP_OFF = 0x1, LOOP_NORMAL = 0x2, _2D = 0x8, OPENMEMORY = 0x800 }
 
     public enum TIMEUNIT { MS = 1 }
 
@@ -99,7 +98,6 @@ namespace FMOD {
         internal bool Stopped;
         double position;
         bool paused;
-        float volume = 1f;
 
         internal Channel(Sound sound, bool paused) {
             Sound = sound;
@@ -129,28 +127,10 @@ namespace FMOD {
             return Result;
         }
 
-        public RESULT setVolume(float volume) {
-            if (!Stopped) this.volume = volume;
-            return Result;
-        }
-
-        public RESULT getVolume(out float volume) {
-            volume = this.volume;
-            return Result;
-        }
+        public RESULT setVolume(float volume) => Result;
 
         public RESULT setPaused(bool paused) {
             if (!Stopped) this.paused = paused;
-            return Result;
-        }
-
-        public RESULT getPaused(out bool paused) {
-            paused = this.paused;
-            return Result;
-        }
-
-        public RESULT isPlaying(out bool isplaying) {
-            isplaying = !Stopped;
             return Result;
         }
 
@@ -175,11 +155,9 @@ namespace FMOD.Studio {
         }
     }
 
-    // A named game event: volume, parameters, position and a playback state; it makes no sound.
+    // A named game event: volume and a playback state; it makes no sound.
     public class EventInstance {
         public readonly string Path;
-        public Vector2? Position;
-        readonly Dictionary<string, float> parameters = new();
         float volume = 1f;
         PLAYBACK_STATE state = PLAYBACK_STATE.STOPPED;
 
@@ -210,13 +188,6 @@ namespace FMOD.Studio {
             return RESULT.OK;
         }
 
-        public RESULT setParameterValue(string name, float value) {
-            parameters[name] = value;
-            return RESULT.OK;
-        }
-
-        public RESULT getParameterValue(string name, out float value) {
-            return parameters.TryGetValue(name, out value) ? RESULT.OK : RESULT.ERR_INVALID_PARAM;
-        }
+        public RESULT setParameterValue(string name, float value) => RESULT.OK;
     }
 }

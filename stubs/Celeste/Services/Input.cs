@@ -10,5 +10,4 @@ public static class Input {
     public static VirtualButton Grab = new(Keys.X);
     public static VirtualJoystick Aim = new(Keys.Up, Keys.Down, Keys.Left, Keys.Right);
     public static VirtualButton MenuConfirm = new(Keys.C, Keys.Enter);
-    public static VirtualButton MenuCancel = new(Keys.Escape);
 }
