@@ -84,6 +84,14 @@ public static class Host {
         return (Level)Engine.Scene;
     }
 
+    // Presses the Shockwave binding for one frame, then lets the wave run out.
+    public static void Wave() {
+        Shockwave.SetDown(true);
+        Step();
+        Shockwave.SetDown(false);
+        Seconds(0.3f);
+    }
+
     public static void Step(int frames = 1) {
         for (int i = 0; i < frames; i++) game.RunOneFrame();
     }

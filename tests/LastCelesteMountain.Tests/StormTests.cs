@@ -12,13 +12,6 @@ namespace LastCelesteMountain.Tests;
 public class StormTests {
     static T Get<T>(object o, string field) => new DynamicData(o).Get<T>(field);
 
-    static void Wave() {
-        Host.Shockwave.SetDown(true);
-        Host.Step();
-        Host.Shockwave.SetDown(false);
-        Host.Seconds(0.3f);
-    }
-
     // ---- The storm weather outdoors
 
     [Fact]
@@ -76,7 +69,7 @@ public class StormTests {
         Assert.Single(Host.All<PufferRangeBurst>()); // once, on entering the wave's range
         Assert.True(puffer.CanTouch);
 
-        Wave();
+        Host.Wave();
         Assert.False(puffer.CanTouch);
         Input.MoveX.SetValue(1);
         Assert.True(Host.Until(() => player.X >= puffer.X, 1.5f)); // pushed away by the explosion first
@@ -115,12 +108,12 @@ public class StormTests {
         Assert.False(level.Completed);   // the player stands in the exit, but the boss is alive
         Assert.True(level.CollideCheck<Solid>(new Vector2(268, 100)));
 
-        Wave();
+        Host.Wave();
         Host.Seconds(.1f); // past the wave's cooldown, not the boss's invulnerability
-        Wave();
+        Host.Wave();
         Assert.Single(Host.All<StormBoss>());
         Host.Seconds(.6f);
-        Wave();
+        Host.Wave();
         Assert.Empty(Host.All<StormBoss>());
         Assert.True(level.Session.GetFlag(flag));
         Assert.False(level.CollideCheck<Solid>(new Vector2(268, 100)));

@@ -18,14 +18,6 @@ public class WaveTests {
     static Element Spinner(float x, float y) => Maps.Entity("LastCelesteMountain/WaveSpinner", x, y);
     static Element Block(float x, float y, int w, int h) => Maps.Entity("LastCelesteMountain/WaveBlock", x, y, ("width", w), ("height", h));
 
-    // Presses the Shockwave binding for one frame, then lets the wave run out.
-    static void Wave() {
-        Host.Shockwave.SetDown(true);
-        Host.Step();
-        Host.Shockwave.SetDown(false);
-        Host.Seconds(0.3f);
-    }
-
     // The keyboard as MonoGame reads it, set from code.
     static void Keyboard(params Keys[] keys) =>
         typeof(Microsoft.Xna.Framework.Input.Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static)
@@ -47,7 +39,7 @@ public class WaveTests {
         try {
             Host.Start("a", room);
             Assert.Empty(Host.All<RainLens>());
-            Wave();
+            Host.Wave();
             Assert.Single(Host.All<WaveSpinner>());
         } finally { Everest.Register(Host.Module); }
     });
@@ -56,7 +48,7 @@ public class WaveTests {
     public void WaveBreaksWhatItReachesOnly() => Host.Run(() => {
         Host.Start("a", Maps.Room("a", Controller(),
             Block(56, 144, 8, 24), Spinner(20, 140), Block(120, 144, 8, 24), Spinner(200, 150)));
-        Wave();
+        Host.Wave();
         Assert.Equal(new[] { 120f }, Host.All<WaveBlock>().Select(b => b.X));
         Assert.Equal(new[] { 200f }, Host.All<WaveSpinner>().Select(s => s.X));
     });
@@ -67,7 +59,7 @@ public class WaveTests {
             Maps.Entity("LastCelesteMountain/StormPuffer", 16, 150),
             Maps.Entity("LastCelesteMountain/StormBoss", 60, 140, ("health", 1), ("defeatFlag", "storm_down")),
             Maps.Entity("LastCelesteMountain/SoulEnemy", 40, 132)));
-        Wave();
+        Host.Wave();
         Assert.False(Host.All<StormPuffer>().Single().CanTouch);
         Assert.Empty(Host.All<StormBoss>());
         Assert.True(level.Session.GetFlag("storm_down"));
@@ -102,7 +94,7 @@ public class WaveTests {
         List<Element> entities = new() { Spinner(64, 150) };
         if (controller) entities.Add(Controller());
         Level level = Host.Start(name, Maps.Room(name, entities.ToArray()));
-        Wave();
+        Host.Wave();
         Assert.Equal(breaks, !Host.All<WaveSpinner>().Any());
         Assert.Equal(flag, level.Session.GetFlag("lcm_midpoint_wave_used"));
     });
@@ -141,7 +133,7 @@ public class WaveTests {
         Host.Start("a", Maps.Room("a", Controller(),
             Maps.Entity("FrostHelper/IceSpinner", 64, 150, ("waveBreakable", true)),
             Maps.Entity("FrostHelper/IceSpinner", 16, 150)));
-        Wave();
+        Host.Wave();
         Assert.Equal(new[] { 16f }, Host.All<FrostHelper.CustomSpinner>().Select(s => s.X));
     });
 }
