@@ -103,14 +103,14 @@ public class Shockwave : Entity
     {
         FollowPlayer();
         foreach (Entity entity in scene.Entities.ToArray())
-        if (!hit.Contains(entity) && entity.Collidable && entity.Collider is not null)
+        if (!hit.Contains(entity) && (entity.Collidable || entity is SoulFireball) && entity.Collider is not null)
         {
             if (entity is SoulBoss boss)
             {
                 if (boss.WaveOverlaps(this)) { hit.Add(entity); boss.WaveHit(); }
                 continue;
             }
-            if (!CollideCheck(entity)) continue;
+            if (!Collider.Collide(entity.Collider)) continue;
             if (entity is WaveBlock block) { hit.Add(entity); block.Shatter(); }
             else if (entity is WaveSpinner spinner) { hit.Add(entity); spinner.Shatter(); }
             else if (entity is StormPuffer puffer) { hit.Add(entity); puffer.Detonate(); }

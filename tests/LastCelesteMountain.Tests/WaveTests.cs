@@ -4,6 +4,7 @@ using System.Reflection;
 using Celeste;
 using Celeste.Mod;
 using Celeste.Mod.LastCelesteMountain;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Monocle;
 using Xunit;
@@ -135,5 +136,24 @@ public class WaveTests {
             Maps.Entity("FrostHelper/IceSpinner", 16, 150)));
         Host.Wave();
         Assert.Equal(new[] { 16f }, Host.All<FrostHelper.CustomSpinner>().Select(s => s.X));
+    });
+
+    // A breakable fireball is broken by the wave also while it is still a warning.
+    [Fact]
+    public void WaveBreaksABreakableFireballStillAWarning() => Host.Run(() => {
+        Element boss = Maps.Entity("LastCelesteMountain/SoulBoss", 160, 60);
+        boss.Children.Add(new Element { Name = "node", Attributes = { ["x"] = 40f, ["y"] = 168f } });
+        Host.Start("boss", Maps.Room("boss", Controller(), boss));
+        SoulBoss soul = Host.All<SoulBoss>().Single();
+        Engine.TimeRate = 4f;
+        Assert.True(Host.Until(() => soul.CombatActive, 3f));
+        Engine.TimeRate = 1f;
+        Host.Player.Collidable = false;
+        soul.Fire(Host.Player.Center - new Vector2(0f, 16f), Vector2.Zero, breakable: true, warning: .6f);
+        Host.Step();
+        SoulFireball fireball = Host.All<SoulFireball>().Single(f => f.Breakable && f.Position.X == Host.Player.CenterX);
+        Assert.False(fireball.Collidable);
+        Host.Wave();
+        Assert.False(fireball.IsActive);
     });
 }
