@@ -9,13 +9,13 @@ using Element = Celeste.BinaryPacker.Element;
 namespace LastCelesteMountain.Tests;
 
 public class HeartTests {
-    // The black heart takes the player to the sanctum; after the talk the final heart, hit in a dash,
-    // registers the heart gem, rolls the credits and completes the area.
+    // The black heart takes the player to the sanctum; after the talk the final heart, 24 px above the
+    // sanctum's floor and hit in a dash, registers the heart gem, rolls the credits and completes the area.
     [Fact]
     public void BlackHeartLeadsThroughTheSanctumToTheEnding() => Host.Run(() => {
         Level level = Host.Start("gate",
             Maps.Room("gate", Maps.Entity("LastCelesteMountain/BlackCrystalHeart", 100, 160)),
-            Maps.Room("heart", 400, 0, 320, 184));
+            Maps.Room("heart", 400, 0, 320, 96));
         Engine.TimeRate = 4f; // the same routines, fewer frames
         Input.MoveX.SetValue(1);
         Assert.True(Host.Until(() => HeartEndingCutscene.Current != null, 3));
@@ -31,17 +31,19 @@ public class HeartTests {
         Input.MenuConfirm.SetDown(false);
         Assert.True(level.Session.GetFlag("lcm_ending_conversation_seen"));
         Player player = Host.Player;
-        Assert.Equal(new Vector2(440, 168), player.Position);
+        Assert.Equal(new Vector2(440, 80), player.Position);
 
-        player.Position = final.Position + new Vector2(0, 5);
-        Host.Step();
-        Assert.False(final.Taken); // only a dash breaks it
+        Input.MoveX.SetValue(1);
+        Assert.True(Host.Until(() => player.X >= 552, 2));
+        Input.MoveX.SetValue(0);
+        Input.Jump.SetDown(true);
+        Host.Seconds(1);
+        Assert.False(final.Taken); // jumped into, it only bounces the player: only a dash breaks it
         Assert.Null(HeartEndingCutscene.Current);
 
-        player.Position = final.Position + new Vector2(0, 5);
-        player.StateMachine.State = Player.StDash;
-        Host.Step();
-        Assert.True(final.Taken);
+        Input.Aim.SetValue(-Vector2.UnitY);
+        Input.Dash.SetDown(true);
+        Assert.True(Host.Until(() => final.Taken, 1));
         Assert.True(HeartEndingCutscene.Current?.IsCredits);
         Assert.True(level.Session.HeartGem);
         Assert.Contains(level.Session.Area, SaveData.Instance.HeartGems);

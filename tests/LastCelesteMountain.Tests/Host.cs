@@ -63,7 +63,7 @@ public static class Host {
     }
 
     static void Reset() {
-        foreach (VirtualButton button in new[] { Input.Grab, Input.Jump, Input.MenuConfirm, Shockwave }) button.SetDown(false);
+        foreach (VirtualButton button in new[] { Input.Grab, Input.Jump, Input.Dash, Input.MenuConfirm, Shockwave }) button.SetDown(false);
         Input.Aim.SetValue(null); Input.MoveX.SetValue(null);
         Engine.TimeRate = 1f; Engine.FreezeTimer = 0f;
     }

@@ -132,6 +132,36 @@ public class SoulTests {
         Assert.Empty(Host.All<SoulBoss>());
     });
 
+    // Walked into, the boss room's intro waits out the transition, then walks the player to the boss's node;
+    // killed in the fight, the player is back there in the room made again: the intro skips the walk, the
+    // fight begins again with a whole boss and its music plays on.
+    [Fact]
+    public void AfterADeathTheFightBeginsAgainWithoutTheWalk() => Host.Run(() => {
+        Element boss = Maps.Entity("LastCelesteMountain/SoulBoss", 160, 130);
+        boss.Children.Add(new Element { Name = "node", Attributes = { ["x"] = 160f, ["y"] = 168f } });
+        Level level = Host.Start("a", Maps.Room("a"), Maps.Room("boss", 320, 0, 320, 184, Controller(0.1f), boss));
+        Input.MoveX.SetValue(1);
+        Assert.True(Host.Until(() => level.Transitioning, 4f));
+        Input.MoveX.SetValue(null);
+        Assert.False(Host.Until(() => SoulBossCutscene.Current != null || !level.Transitioning, .4f));
+        Assert.True(Host.Until(() => SoulBossCutscene.Current != null, .6f));
+        Engine.TimeRate = 2f;
+        Assert.True(Host.Until(() => SoulBossCutscene.Current == null, 2.2f)); // 1.45 s walk, 2.15 s title
+        Assert.Equal(new Vector2(480, 168), level.Player.Position);
+        Assert.True(Host.All<SoulBoss>().Single().CombatActive);
+
+        Player dead = level.Player;
+        Assert.True(Host.Until(() => dead.Dead, 20f));
+        Assert.True(Host.Until(() => level.Player != dead, 1f));
+        Assert.Equal(new Vector2(480, 168), level.Player.Position);
+        SoulBoss again = Host.All<SoulBoss>().Single();
+        Assert.Equal(60, again.Health);
+        Assert.True(Host.Until(() => SoulBossCutscene.Current != null, .2f));
+        Assert.True(Host.Until(() => SoulBossCutscene.Current == null, 1.2f)); // the title alone
+        Assert.True(again.CombatActive);
+        Assert.Same(level, SoulBossMusic.Current?.Scene);
+    });
+
     [Fact]
     public void HealthFallsOnlyWhenVulnerableAndSetsThePhase() {
         var health = new SoulBossHealth();

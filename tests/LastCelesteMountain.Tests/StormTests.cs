@@ -28,8 +28,13 @@ public class StormTests {
         Assert.True(Host.Until(() => Get<float>(storm, "flash") > 0f, 6f)); // the first bolt comes after 5.5 * .65 s
         Assert.True(Get<float>(lens, "clock") > drops);
 
-        // The lens goes along into an indoor room but stays still there; the storm and its rain end.
-        level.TeleportTo(level.Player, "to_fin", Player.IntroTypes.Transition);
+        // Walked into the indoor room beyond the edge, the lens goes along but stays still there; the storm
+        // and its rain end once the transition is over.
+        Input.MoveX.SetValue(1);
+        Assert.True(Host.Until(() => level.Transitioning, 4f));
+        Assert.Equal("to_fin", level.Session.Level);
+        Assert.Single(Host.All<StormAtmosphere>());
+        Assert.True(Host.Until(() => !level.Transitioning, 1f));
         Host.Step();
         Assert.Empty(Host.All<StormAtmosphere>());
         Assert.Empty(Host.All<StormSky>());
@@ -87,8 +92,10 @@ public class StormTests {
         level.Add(vanilla);
         StormPuffer storm = Host.All<StormPuffer>().Single();
         Player player = Host.Player;
-        player.StateMachine.State = Player.StDash; // a dashing player 20 px from the storm puffer
+        Input.Aim.SetValue(-Vector2.UnitY); // dashing up, 20 px from the storm puffer
+        Input.Dash.SetDown(true);
         Host.Step(2);
+        Assert.True(player.DashAttacking);
         Assert.False(player.Dead);                           // the vanilla one only explodes on touch
         Assert.Equal(2, Get<int>(vanilla, "state"));
         Assert.True(storm.CanTouch);                         // no proximity explosion

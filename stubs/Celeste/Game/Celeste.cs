@@ -11,7 +11,9 @@ public class Celeste : Engine {
 
     public static void Freeze(float time) => FreezeTimer = Math.Max(FreezeTimer, time);
 
+    // MonoGame's catch-up calls between two drawn frames neither step the engine nor move the audio.
     protected override void Update(GameTime gameTime) {
+        if (updated) return;
         base.Update(gameTime);
         Audio.Update();
     }

@@ -1,7 +1,8 @@
 // Stand-in for the Celeste entities the mod derives from or places: solids, triggers, cutscenes,
-// the textbox, Badeline, her booster, the puffer and absorb orbs.
+// the textbox, Badeline, her booster, the puffer, absorb orbs and the map's golden berry.
 using System;
 using System.Collections;
+using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -62,12 +63,12 @@ public abstract class CutsceneEntity : Entity {
     }
 }
 
-// Open until menu confirm is pressed or Close(); the text is drawn plain on the HUD.
+// Open until menu confirm is pressed or Close(); the dialog's lines, without their portrait tags, are drawn plain on the HUD.
 public class Textbox : Entity {
     readonly string text;
 
     public Textbox(string dialog) {
-        text = Dialog.Get(dialog);
+        text = Dialog.Clean(dialog);
         Tag = Tags.HUD;
         Depth = -1000000;
     }
@@ -88,7 +89,7 @@ public class Textbox : Entity {
 
     public override void Render() {
         Draw.Rect(160f, 760f, 1600f, 280f, Color.Black * 0.85f);
-        ActiveFont.DrawOutline(text, new Vector2(200f, 800f), Vector2.Zero, Vector2.One, Color.White, 2f, Color.Black);
+        ActiveFont.DrawOutline(text, new Vector2(200f, 795f), Vector2.Zero, Vector2.One * 0.5f, Color.White, 2f, Color.Black);
     }
 }
 
@@ -259,4 +260,28 @@ public class AbsorbOrb : Entity {
     }
 
     public override void Render() => Draw.Rect(X - 1f, Y - 1f, 3f, 3f, Color.White);
+}
+
+// A map's golden berry: taken when the player touches it, the session keeps its EntityID.
+[CustomEntity("goldenBerry")]
+public class Strawberry : Entity {
+    readonly EntityID id;
+
+    public Strawberry(EntityData data, Vector2 offset) : base(data.Position + offset) {
+        id = new EntityID(data.Level.Name, data.ID);
+        Collider = new Hitbox(12f, 12f, -6f, -6f);
+        Add(new PlayerCollider(OnPlayer));
+    }
+
+    public override void Added(Scene scene) {
+        base.Added(scene);
+        if (((Level)scene).Session.Strawberries.Contains(id)) RemoveSelf();
+    }
+
+    void OnPlayer(Player player) {
+        ((Level)Scene).Session.Strawberries.Add(id);
+        RemoveSelf();
+    }
+
+    public override void Render() => Draw.Rect(X - 4f, Y - 4f, 8f, 8f, Color.Gold);
 }

@@ -1,4 +1,5 @@
-// Stand-in for Celeste's level: rooms loaded from the map, the camera, bounds, cutscene state and drawing.
+// Stand-in for Celeste's level: rooms loaded from the map, transitions between them, the room made again after a
+// death, the camera, bounds, cutscene state, the chapter's completion and drawing.
 using System;
 using System.Collections.Generic;
 using Celeste.Mod;
@@ -19,6 +20,10 @@ public class Level : Scene {
     public SolidTiles SolidTiles;
     public BackgroundTiles BgTiles;
     RenderTarget2D gameplay;
+    List<Entity> leaving;
+    Vector2 playerFrom, playerTo, cameraFrom, cameraTo;
+    float transitionTime, deadTime, completedTime;
+    const float TransitionLength = 0.5f, RespawnDelay = 1f, CompleteDelay = 1.5f;
 
     public Level(Session session) => Session = session;
 
@@ -43,7 +48,7 @@ public class Level : Scene {
             Add(player = new Player(spawn));
         }
         player.IntroType = intro;
-        Camera.Position = CameraFor(player);
+        Camera.Position = CameraFor(player.Center);
     }
 
     void AddEntity(EntityData data, LevelData room) {
@@ -52,12 +57,17 @@ public class Level : Scene {
         else Logger.Log(LogLevel.Warn, "Level", "Skipped unknown entity " + data.Name + " in room " + room.Name);
     }
 
+    // The room's entities: all but the Global ones and the one kept.
+    List<Entity> RoomEntities(Entity keep) {
+        var entities = new List<Entity>(Entities);
+        entities.AddRange(Entities.ToAdd);
+        entities.RemoveAll(e => e == keep || e.TagCheck(Tags.Global));
+        return entities;
+    }
+
     // The room's non-Global entities leave; the player is placed at the other room's position + offset.
     public void TeleportTo(Player player, string nextLevel, Player.IntroTypes introType, Vector2? offset = null) {
-        var leaving = new List<Entity>(Entities);
-        leaving.AddRange(Entities.ToAdd);
-        foreach (Entity e in leaving)
-            if (e != player && !e.TagCheck(Tags.Global)) Remove(e);
+        foreach (Entity e in RoomEntities(player)) Remove(e);
         UpdateLists();
         Session.Level = nextLevel;
         Session.FirstLevel = false;
@@ -72,18 +82,84 @@ public class Level : Scene {
     public override void Update() => On.Celeste.Level.CallUpdate(this, self => self.UpdateBody());
 
     void UpdateBody() {
+        if (Completed && (completedTime += Engine.RawDeltaTime) >= CompleteDelay && Engine.Scene == this)
+            Engine.Scene = new Overworld(Session.Area);
+        if (Transitioning) {
+            UpdateTransition();
+            return;
+        }
         base.Update();
         Player player = Player;
         if (player == null) return;
-        if (!InCutscene) Camera.Position = CameraFor(player);
+        if (player.Dead && (deadTime += Engine.DeltaTime) >= RespawnDelay) Reload();
+        else if (!InCutscene) Camera.Position = CameraFor(player.Center);
+    }
+
+    // A while after a death the room's non-Global entities are made again, with a new player at the respawn point.
+    void Reload() {
+        deadTime = 0f;
+        foreach (Entity e in RoomEntities(null)) Remove(e);
+        UpdateLists();
+        LoadLevel(Player.IntroTypes.None);
+        UpdateLists();
+    }
+
+    LevelData RoomAt(Vector2 point) => Session.MapData.Levels.Find(room => room != Session.LevelData && room.Bounds.Contains(point));
+
+    // Into the room beyond the edge: it is loaded at once, the camera pans to it while the player is carried
+    // over the edge, and only then do the old room's non-Global entities leave.
+    void BeginTransition(Player player, LevelData next) {
+        leaving = RoomEntities(player);
+        Transitioning = true;
+        transitionTime = 0f;
+        playerFrom = player.Position;
+        Rectangle to = next.Bounds;
+        playerTo = new Vector2(MathHelper.Clamp(player.X, to.Left + 8, to.Right - 8), MathHelper.Clamp(player.Y, to.Top + 16, to.Bottom - 4));
+        cameraFrom = Camera.Position;
+        Session.Level = next.Name;
+        Session.FirstLevel = false;
+        LoadLevel(Player.IntroTypes.Transition);
+        cameraTo = CameraFor(playerTo + player.Center - player.Position);
+        Camera.Position = cameraFrom;
+        Vector2? respawn = null;
+        foreach (Vector2 spawn in next.Spawns)
+            if (respawn == null || Vector2.Distance(spawn, playerTo) < Vector2.Distance(respawn.Value, playerTo)) respawn = spawn;
+        Session.RespawnPoint = respawn ?? playerTo;
+    }
+
+    // While a transition runs only TransitionUpdate-tagged entities update.
+    void UpdateTransition() {
+        TimeActive += Engine.DeltaTime;
+        UpdateLists();
+        foreach (Entity e in Entities)
+            if (e.Active && e.Scene == this && e.TagCheck(Tags.TransitionUpdate)) e.Update();
+        float t = Math.Min(1f, (transitionTime += Engine.DeltaTime) / TransitionLength);
+        Camera.Position = Vector2.Lerp(cameraFrom, cameraTo, Ease.CubeOut(t));
+        Player player = Player;
+        if (player != null) player.Position = Vector2.Lerp(playerFrom, playerTo, t);
+        if (t >= 1f) {
+            foreach (Entity e in leaving) Remove(e);
+            leaving = null;
+            player?.ZeroRemainderX();
+            player?.ZeroRemainderY();
+            Transitioning = false;
+        }
+        UpdateLists();
     }
 
     public void EnforceBounds(Player player) =>
         On.Celeste.Level.CallEnforceBounds(this, player, (self, p) => self.KeepInBounds(p));
 
-    // Walls left, right and at the top; below the bottom the player dies.
+    // Over an edge with a room beyond it the level moves into that room; otherwise walls left, right and at the
+    // top, and below the bottom the player dies.
     void KeepInBounds(Player player) {
-        if (player.Dead) return;
+        if (player.Dead || Transitioning) return;
+        Vector2 edge = player.Left < Bounds.Left ? -Vector2.UnitX : player.Right > Bounds.Right ? Vector2.UnitX
+            : player.Top < Bounds.Top ? -Vector2.UnitY : player.Bottom > Bounds.Bottom ? Vector2.UnitY : Vector2.Zero;
+        if (edge != Vector2.Zero && RoomAt(player.Center + edge * 8f) is LevelData next) {
+            BeginTransition(player, next);
+            return;
+        }
         if (player.Left < Bounds.Left) {
             player.Left = Bounds.Left;
             player.Speed.X = Math.Max(0f, player.Speed.X);
@@ -97,8 +173,8 @@ public class Level : Scene {
         } else if (player.Top > Bounds.Bottom) player.Die(-Vector2.UnitY);
     }
 
-    internal Vector2 CameraFor(Player player) {
-        Vector2 at = player.Center + CameraOffset - new Vector2(160f, 90f);
+    internal Vector2 CameraFor(Vector2 center) {
+        Vector2 at = center + CameraOffset - new Vector2(160f, 90f);
         return new Vector2(MathHelper.Clamp(at.X, Bounds.Left, Math.Max(Bounds.Left, Bounds.Right - 320)),
             MathHelper.Clamp(at.Y, Bounds.Top, Math.Max(Bounds.Top, Bounds.Bottom - 180)));
     }
@@ -108,8 +184,12 @@ public class Level : Scene {
     // The stand-in never zooms.
     public void ResetZoom() { }
 
-    public void CompleteArea(bool spotlightWipe = true, bool skipScreenWipe = false, bool skipCompleteScreen = false) =>
+    // The chapter's stats go to the save data; a moment later the level gives way to the chapter panel.
+    public void CompleteArea(bool spotlightWipe = true, bool skipScreenWipe = false, bool skipCompleteScreen = false) {
+        if (Completed) return;
         Completed = true;
+        SaveData.Instance.RegisterCompletion(Session);
+    }
 
     // Gameplay at 320x180 through the camera, then HUD-tagged entities at 1920x1080.
     // Gameplay is drawn at 320x180 and scaled up to the back buffer; the HUD is drawn over it at 1920x1080.

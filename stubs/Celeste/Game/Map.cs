@@ -261,6 +261,7 @@ public class Session {
     public bool HeartGem, StartedFromBeginning = true, FirstLevel = true;
     public AudioState Audio = new();
     public HashSet<string> Flags = new();
+    public HashSet<EntityID> Strawberries = new();
 
     public Session(AreaKey area) {
         Area = area;

@@ -1,5 +1,5 @@
-// Stand-in for Celeste's player: plain keyboard movement, the states the mod names, its sprite, hair,
-// light and the components entities use to meet the player.
+// Stand-in for Celeste's player: plain keyboard movement and dash, the states the mod names, its sprite, hair,
+// light, a plain death burst and the components entities use to meet the player.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -45,6 +45,7 @@ public class Actor : Entity {
 public class Player : Actor {
     public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StSummitLaunch = 10, StDummy = 11;
     const float MaxRun = 90f, RunAccel = 1000f, Gravity = 900f, MaxFall = 160f, JumpSpeed = -200f;
+    const float DashSpeed = 240f, DashTime = 0.15f, EndDashSpeed = 160f;
 
     public enum IntroTypes { None, Transition }
 
@@ -58,8 +59,12 @@ public class Player : Actor {
     public readonly PlayerHair Hair;
     public readonly VertexLight Light;
     readonly HashSet<Trigger> triggers = new();
+    bool canDash = true;
+    float dashTimer, diedAt;
+    Vector2 dashDirection;
 
     public Player(Vector2 position) : base(position) {
+        Tag = Tags.TransitionUpdate;
         Collider = new Hitbox(8f, 11f, -4f, -11f);
         Sprite = new PlayerSprite();
         Add(Hair = new PlayerHair());
@@ -67,28 +72,33 @@ public class Player : Actor {
         Add(Light = new VertexLight(new Vector2(0f, -8f), Color.White, 1f, 32, 64));
         Add(StateMachine = new StateMachine(StDummy + 1));
         StateMachine.SetCallbacks(StNormal, NormalUpdate);
+        StateMachine.SetCallbacks(StDash, DashUpdate);
     }
 
     public bool Dead { get; private set; }
     public bool DashAttacking => StateMachine.State == StDash;
-    public Vector2 CameraTarget => (Scene as Level)?.CameraFor(this) ?? Center - new Vector2(160f, 90f);
+    public Vector2 CameraTarget => (Scene as Level)?.CameraFor(Center) ?? Center - new Vector2(160f, 90f);
     bool OnGround => CollideCheck<Solid>(Position + Vector2.UnitY);
 
+    // The level makes the room again a moment later (Level.Update).
     public void Die(Vector2 direction) {
+        if (Dead) return;
         Dead = true;
         Speed = Vector2.Zero;
+        diedAt = Scene?.TimeActive ?? 0f;
     }
 
     public void PointBounce(Vector2 from) => Speed = Calc.SafeNormalize(Center - from, -Vector2.UnitY) * 200f;
 
-    // No dashes or stamina in the stand-in.
-    public void RefillDash() { }
+    // One dash, given back on the ground or here; no stamina in the stand-in.
+    public void RefillDash() => canDash = true;
     public void RefillStamina() { }
 
     public override void Update() => On.Celeste.Player.CallUpdate(this, self => self.UpdateBody());
 
+    // In a room transition the level carries the player.
     void UpdateBody() {
-        if (Dead) return;
+        if (Dead || (Scene as Level)?.Transitioning == true) return;
         base.Update();
         int state = StateMachine.State;
         if (state == StNormal || state == StDummy && DummyGravity)
@@ -116,6 +126,15 @@ public class Player : Actor {
     int NormalUpdate() {
         int move = Input.MoveX.Value;
         if (move != 0) Facing = (Facings)move;
+        if (OnGround) canDash = true;
+        if (Input.Dash.Pressed && canDash) {
+            Input.Dash.ConsumePress();
+            canDash = false;
+            dashDirection = Input.Aim.Value == Vector2.Zero ? new Vector2((int)Facing, 0f) : Vector2.Normalize(Input.Aim.Value);
+            Speed = dashDirection * DashSpeed;
+            dashTimer = DashTime;
+            return StDash;
+        }
         Speed.X = Calc.Approach(Speed.X, MaxRun * move, RunAccel * Engine.DeltaTime);
         if (Input.Jump.Pressed && OnGround) {
             Input.Jump.ConsumePress();
@@ -124,9 +143,27 @@ public class Player : Actor {
         return StNormal;
     }
 
+    // Straight along the aim (or the facing) without gravity, then on in normal movement.
+    int DashUpdate() {
+        if ((dashTimer -= Engine.DeltaTime) > 0f) return StDash;
+        Speed = dashDirection * EndDashSpeed;
+        return StNormal;
+    }
+
     public override void Render() => On.Celeste.Player.CallRender(this, self => self.RenderBody());
 
-    void RenderBody() => base.Render();
+    // Dead, the player is eight dots flying apart.
+    void RenderBody() {
+        if (!Dead) {
+            base.Render();
+            return;
+        }
+        float age = (Scene?.TimeActive ?? diedAt) - diedAt;
+        for (int i = 0; i < 8; i++) {
+            Vector2 at = Center + Calc.AngleToVector(i * MathHelper.PiOver4, 4f + 48f * age);
+            Draw.Rect(at.X - 2f, at.Y - 2f, 4f, 4f, Hair.Color * (1f - age));
+        }
+    }
 }
 
 // The player's (or Badeline's) animations: characters/player/<anim> or characters/badeline/<anim>, feet at the position.

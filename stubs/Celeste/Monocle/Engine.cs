@@ -8,7 +8,7 @@ public class Engine : Game {
     public static float TimeRate = 1;
     public static float FreezeTimer;
     private static Scene scene, nextScene;
-    private bool updated;
+    protected bool updated;
 
     public Engine(int width, int height, int windowWidth, int windowHeight, string windowTitle) {
         Instance = this;

@@ -1,4 +1,4 @@
-// Stand-in for Monocle (Celeste's engine): textures, atlases, images, sprites, tiles and fonts.
+// Stand-in for Monocle (Celeste's engine): textures, atlases, images, sprites, tiles and fonts (one built-in block font).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -288,14 +288,48 @@ public class TileGrid : Component {
     }
 }
 
-// Text is not drawn in the stand-in.
+// Every face is the stand-in's block font; a size of 64 draws like ActiveFont at scale 1.
 public class PixelFont {
-    private readonly PixelFontSize size = new();
-
     public PixelFont(string face) { }
-    public PixelFontSize Get(float size) => this.size;
+    public PixelFontSize Get(float size) => new(size);
 }
 
 public class PixelFontSize {
-    public void Draw(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color) { }
+    private readonly float size;
+
+    public PixelFontSize(float size) => this.size = size;
+
+    public void Draw(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color) =>
+        BlockFont.Draw(text, position, justify, size / 64f * scale.X, color);
+}
+
+// Text as 3x5 blocks of 10x10 pixels at scale 1: letters (as capitals), digits and common punctuation;
+// other characters leave a gap. Lines split at '\n' and are justified as a whole block.
+internal static class BlockFont {
+    private const string Chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789.,!?'\"-:;()/+%&";
+    // Five rows a glyph, one octal digit a row: 4 the left column, 2 the middle, 1 the right.
+    private const string Rows = "257556565634443655567464774644345535575572227111525565544447577556555525552656442556365655342167222255557555525577555255552227124775557262276124761216557117461634652712222525225316000020002422202612022200055000007000202002024122214222411244027205124525253";
+
+    internal static void Draw(string text, Vector2 position, Vector2 justify, float scale, Color color, float stroke = 0f, Color strokeColor = default) {
+        float block = 10f * scale, width = 0f;
+        string[] lines = text.Replace("\r", "").Split('\n');
+        foreach (string line in lines) width = Math.Max(width, Width(line, block));
+        Vector2 origin = position - justify * new Vector2(width, (lines.Length * 7 - 2) * block);
+        for (int pass = stroke > 0f ? 0 : 1; pass < 2; pass++)
+            for (int l = 0; l < lines.Length; l++) {
+                float x = origin.X + (width - Width(lines[l], block)) * justify.X, y = origin.Y + l * 7 * block;
+                foreach (char c in lines[l]) {
+                    int glyph = Chars.IndexOf(char.ToUpperInvariant(c));
+                    for (int i = 0; glyph >= 0 && i < 15; i++) {
+                        if (((Rows[glyph * 5 + i / 3] - '0') & (4 >> i % 3)) == 0) continue;
+                        float bx = x + i % 3 * block, by = y + i / 3 * block;
+                        if (pass == 0) Monocle.Draw.Rect(bx - stroke, by - stroke, block + 2f * stroke, block + 2f * stroke, strokeColor);
+                        else Monocle.Draw.Rect(bx, by, block, block, color);
+                    }
+                    x += 4f * block;
+                }
+            }
+    }
+
+    private static float Width(string line, float block) => Math.Max(0, line.Length * 4 - 1) * block;
 }

@@ -89,7 +89,8 @@ public static class Fonts {
     }
 }
 
-// Text is not drawn by the stand-in.
+// The stand-in's block font (Monocle.BlockFont), outlined.
 public static class ActiveFont {
-    public static void DrawOutline(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color, float stroke, Color strokeColor) { }
+    public static void DrawOutline(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color, float stroke, Color strokeColor) =>
+        BlockFont.Draw(text, position, justify, scale.X, color, stroke, strokeColor);
 }

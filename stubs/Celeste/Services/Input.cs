@@ -8,6 +8,7 @@ public static class Input {
     public static VirtualIntegerAxis MoveX = new(Keys.Left, Keys.Right);
     public static VirtualButton Jump = new(Keys.C);
     public static VirtualButton Grab = new(Keys.X);
+    public static VirtualButton Dash = new(Keys.Z);
     public static VirtualJoystick Aim = new(Keys.Up, Keys.Down, Keys.Left, Keys.Right);
     public static VirtualButton MenuConfirm = new(Keys.C, Keys.Enter);
 }

@@ -1,4 +1,5 @@
-// Stand-in for Celeste's chapter panel (with its On.Celeste hooks), save data and glitch effect value.
+// Stand-in for Celeste's chapter panel (with its On.Celeste hooks) and the scene that shows it after a chapter,
+// save data and glitch effect value.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -12,8 +13,31 @@ namespace Celeste {
     public class SaveData {
         public static SaveData Instance = new();
         public readonly HashSet<AreaKey> HeartGems = new();
+        public readonly Dictionary<int, AreaStats> Areas = new();
 
         public bool RegisterHeartGem(AreaKey area) => HeartGems.Add(area);
+
+        // The session's mode is completed and its collected berries join the mode's strawberries.
+        public void RegisterCompletion(Session session) {
+            if (!Areas.TryGetValue(session.Area.ID, out AreaStats stats)) Areas[session.Area.ID] = stats = new AreaStats();
+            AreaModeStats mode = stats.Modes[(int)session.Area.Mode];
+            mode.Completed = true;
+            mode.Strawberries.UnionWith(session.Strawberries);
+        }
+    }
+
+    // After a chapter: its area's chapter panel, with the stats from the save data, on the HUD.
+    public class Overworld : Scene {
+        public Overworld(AreaKey area) {
+            SaveData.Instance.Areas.TryGetValue(area.ID, out AreaStats stats);
+            Add(new OuiChapterPanel { Data = AreaData.Areas[area.ID], Area = area, RealStats = stats ?? new AreaStats(), Position = new Vector2(715f, 240f) });
+        }
+
+        public override void Render() {
+            HiresRenderer.BeginRender();
+            Entities.RenderExcept(0);
+            HiresRenderer.EndRender();
+        }
     }
 
     // The chapter card: draws its area-select textures (named through _ModAreaselectTexture) in the title colours.
@@ -27,12 +51,22 @@ namespace Celeste {
 
         public override void Render() => On.Celeste.OuiChapterPanel.CallRender(this, self => self.RenderCard());
 
+        // The card top and body are the golden ones once the mode was completed with one of its golden berries.
         void RenderCard() {
             Color title = Data?.TitleBaseColor ?? Color.White, accent = Data?.TitleAccentColor ?? Color.White;
-            GFX.Gui[_ModAreaselectTexture("areaselect/cardtop")].Draw(Position);
-            GFX.Gui[_ModAreaselectTexture("areaselect/card")].Draw(Position + new Vector2(0f, 80f));
+            string golden = GoldenBerryTaken() ? "_golden" : "";
+            GFX.Gui[_ModAreaselectTexture("areaselect/cardtop" + golden)].Draw(Position);
+            GFX.Gui[_ModAreaselectTexture("areaselect/card" + golden)].Draw(Position + new Vector2(0f, 80f));
             GFX.Gui[_ModAreaselectTexture("areaselect/title")].Draw(Position + new Vector2(0f, 10f), Vector2.Zero, title);
             GFX.Gui[_ModAreaselectTexture("areaselect/accent")].Draw(Position + new Vector2(0f, 70f), Vector2.Zero, accent);
+        }
+
+        bool GoldenBerryTaken() {
+            int mode = (int)Area.Mode;
+            if (Data?.Mode == null || mode >= Data.Mode.Length || RealStats == null || !RealStats.Modes[mode].Completed) return false;
+            foreach (EntityData berry in Data.Mode[mode].MapData.Goldenberries)
+                if (RealStats.Modes[mode].Strawberries.Contains(new EntityID(berry.Level.Name, berry.ID))) return true;
+            return false;
         }
     }
 }
