@@ -1,6 +1,5 @@
 // Stand-in for Celeste's chapter panel (with its On.Celeste hooks) and the scene that shows it after a chapter,
 // save data and glitch effect value.
-using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -29,8 +28,7 @@ namespace Celeste {
     // After a chapter: its area's chapter panel, with the stats from the save data, on the HUD.
     public class Overworld : Scene {
         public Overworld(AreaKey area) {
-            SaveData.Instance.Areas.TryGetValue(area.ID, out AreaStats stats);
-            Add(new OuiChapterPanel { Data = AreaData.Areas[area.ID], Area = area, RealStats = stats ?? new AreaStats(), Position = new Vector2(715f, 240f) });
+            Add(new OuiChapterPanel { Data = AreaData.Areas[area.ID], Area = area, RealStats = SaveData.Instance.Areas[area.ID], Position = new Vector2(715f, 240f) });
         }
 
         public override void Render() {
@@ -82,22 +80,10 @@ namespace On.Celeste {
         public static event hook__ModAreaselectTexture _ModAreaselectTexture;
         public static event hook_Render Render;
 
-        internal static string Call_ModAreaselectTexture(global::Celeste.OuiChapterPanel self, string textureName, orig__ModAreaselectTexture body) {
-            orig__ModAreaselectTexture call = body;
-            foreach (Delegate hook in _ModAreaselectTexture?.GetInvocationList() ?? Array.Empty<Delegate>()) {
-                orig__ModAreaselectTexture inner = call;
-                call = (s, t) => ((hook__ModAreaselectTexture)hook)(inner, s, t);
-            }
-            return call(self, textureName);
-        }
+        internal static string Call_ModAreaselectTexture(global::Celeste.OuiChapterPanel self, string textureName, orig__ModAreaselectTexture body) =>
+            HookChain.Wrap(_ModAreaselectTexture, body, (h, o) => (s, t) => ((hook__ModAreaselectTexture)h)(o, s, t))(self, textureName);
 
-        internal static void CallRender(global::Celeste.OuiChapterPanel self, orig_Render body) {
-            orig_Render call = body;
-            foreach (Delegate hook in Render?.GetInvocationList() ?? Array.Empty<Delegate>()) {
-                orig_Render inner = call;
-                call = s => ((hook_Render)hook)(inner, s);
-            }
-            call(self);
-        }
+        internal static void CallRender(global::Celeste.OuiChapterPanel self, orig_Render body) =>
+            HookChain.Wrap(Render, body, (h, o) => s => ((hook_Render)h)(o, s))(self);
     }
 }
