@@ -129,11 +129,11 @@ public sealed class HeartFinalMusic : Entity {
     }
     internal static void Reconcile(Level level) {
         if (!HeartStageRooms.IsIndoor(level) || !HeartStageRooms.IsFinal(HeartStageRooms.RoomName(level)) || level.Completed) {
-            ReleaseAudio(); Current=null; return;
+            ReleaseAudio(); Current?.RemoveSelf(); Current=null; return;
         }
         if (HeartEndingCutscene.Current!=null || HeartFinalCutscene.ShouldBegin(HeartStageRooms.RoomName(level),
             level.Session.GetFlag(HeartFinalCutscene.SeenFlag))) {
-            ReleaseAudio(); Current=level.Entities.OfType<HeartFinalMusic>().FirstOrDefault(); return;
+            ReleaseAudio(); Current=level.Entities.OfType<HeartFinalMusic>().FirstOrDefault(); Current?.RemoveSelf(); return;
         }
         Ensure(level);
     }

@@ -118,7 +118,7 @@ internal sealed class SoulFireball : Entity {
         smoke.Render();
         float radius = Radius;
         var rim = OutlineColor;
-        if (warning > 0f) {
+        if (warning > 0f && !extinguished) {
             Draw.Circle(Position, radius + 3f, rim * (.3f + .2f * (float)Math.Sin(age * 18f)), 24);
             if (Breakable) Draw.Rect(X - 1f, Y - 1f, 3f, 3f, new Color(206, 217, 229) * .85f);
             return;
