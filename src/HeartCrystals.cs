@@ -17,7 +17,7 @@ internal sealed class HeartCrystalForeground : Entity {
 
     internal HeartCrystalForeground() {
         Depth = -95000;
-        Tag = (int)Tags.TransitionUpdate;
+        Tag = Tags.TransitionUpdate;
         for (int i = 0; i < shards.Length; i++) {
             Reset(i);
             shards[i].Position = new Vector2(Calc.NextFloat(Calc.Random, 320f), Calc.NextFloat(Calc.Random, 180f));

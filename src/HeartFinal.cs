@@ -12,7 +12,7 @@ internal sealed class HeartApproach : Entity {
     internal static HeartApproach Current;
     readonly Rectangle region; bool ownsRate; float entryDistance;
     float previousRate = 1f; float current = 1f;
-    internal HeartApproach(Rectangle region) { this.region = region; Current = this; Tag = (int)Tags.TransitionUpdate | (int)Tags.PauseUpdate; Visible = false; }
+    internal HeartApproach(Rectangle region) { this.region = region; Current = this; Tag = Tags.TransitionUpdate | Tags.PauseUpdate; Visible = false; }
     internal static float RateAt(float distance, float entry) => MathHelper.Lerp(0.18f, 1f,
         Ease.SineInOut(MathHelper.Clamp((distance - 18f) / Math.Max(46f, entry - 18f), 0f, 1f)));
     public override void Update() {
@@ -42,7 +42,7 @@ public sealed class HeartFinalCutscene : CutsceneEntity {
     internal static bool ShouldBegin(string room, bool seen) => room == "fin_1" && !seen;
     public Player LockedPlayer { get; private set; }
     float black = 1f;
-    internal HeartFinalCutscene(Level level) : base(false, false) { owner = level; Current=this; Tag=(int)Tags.HUD; Depth=10000; }
+    internal HeartFinalCutscene(Level level) : base(false, false) { owner = level; Current=this; Tag=Tags.HUD; Depth=10000; }
     internal void TryLock(Player p) {
         if (cleaned || LockedPlayer != null || p.Scene != owner || p.Dead || p.StateMachine.State != Player.StNormal) return;
         LockedPlayer=p; collision=p.Collidable; gravity=p.DummyGravity; autoAnimate=p.DummyAutoAnimate; locked=p.StateMachine.Locked;
@@ -122,7 +122,7 @@ public sealed class HeartFinalMusic : Entity {
     internal static HeartFinalMusic Current;
     static FMOD.Sound sound; static HeartMusicPlayback playback; static Level audioLevel; static float retryDelay;
     float fade; bool stopped; float approachGain=1f;
-    internal HeartFinalMusic() { Current=this; Tag=(int)Tags.Global|(int)Tags.TransitionUpdate|(int)Tags.PauseUpdate; Visible=false; }
+    internal HeartFinalMusic() { Current=this; Tag=Tags.Global|Tags.TransitionUpdate|Tags.PauseUpdate; Visible=false; }
     internal static void Ensure(Level level) {
         Current=level.Entities.OfType<HeartFinalMusic>().Concat(level.Entities.ToAdd.OfType<HeartFinalMusic>()).FirstOrDefault();
         if (Current==null) level.Add(new HeartFinalMusic());

@@ -13,7 +13,7 @@ public class Instruction : Entity
 		: base(d.Position + offset)
 	{
 		text = d.Attr("text", "Hold GRAB, aim, then release to teleport.");
-		Tag = (int)Tags.HUD;
+		Tag = Tags.HUD;
 		Depth = -100000;
 	}
 

@@ -32,7 +32,7 @@ namespace Celeste.Mod.LastCelesteMountain {
         public OpeningCutscene(bool previousMusicPause) : base(false, false) {
             this.previousMusicPause = previousMusicPause;
             Current = this;
-            Tag = (int)Tags.HUD;
+            Tag = Tags.HUD;
             Depth = -10000;
         }
 
@@ -429,7 +429,7 @@ namespace Celeste.Mod.LastCelesteMountain {
             this.strength = MathHelper.Clamp(strength, 0f, 1f);
             this.veilOpacity = MathHelper.Clamp(veilOpacity, 0f, 1f);
             Depth = -100000;
-            Tag = (int)(Tags.Global | Tags.TransitionUpdate);
+            Tag = Tags.Global | Tags.TransitionUpdate;
             for (int i = 0; i < beads.Length; i++) {
                 beads[i] = new Bead();
                 Reset(beads[i]);
@@ -453,7 +453,7 @@ namespace Celeste.Mod.LastCelesteMountain {
         }
 
         public override void Update() {
-            if ((Scene as Level) is Level roomLevel && HeartStageRooms.IsIndoor(roomLevel))
+            if (Scene is Level roomLevel && HeartStageRooms.IsIndoor(roomLevel))
                 return;
             base.Update();
             clock += Engine.DeltaTime;
@@ -474,7 +474,7 @@ namespace Celeste.Mod.LastCelesteMountain {
         }
 
         public override void Render() {
-            if ((Scene as Level) is Level roomLevel && HeartStageRooms.IsIndoor(roomLevel))
+            if (Scene is Level roomLevel && HeartStageRooms.IsIndoor(roomLevel))
                 return;
             Vector2 at = ((Level)Scene).Camera.Position;
             Draw.Rect(at.X, at.Y, 320f, 180f, new Color(18, 20, 24) * veilOpacity);

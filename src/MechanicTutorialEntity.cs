@@ -14,7 +14,7 @@ public sealed class MechanicTutorial : Monocle.Entity
         this.title = data.Attr("title", "TELEPORT");
         this.text = data.Attr("text", "Hold GRAB to aim. Release to teleport.");
         this.Collider = new Monocle.Hitbox(data.Width, data.Height);
-        this.Tag = (int)global::Celeste.Tags.HUD;
+        this.Tag = global::Celeste.Tags.HUD;
         this.Depth = -10000;
     }
 

@@ -43,7 +43,7 @@ public sealed class MidpointCutscene : CutsceneEntity
         this.bridgeRoom = bridgeRoom;
         this.fallRoom = fallRoom;
         Current = this;
-        Tag = (int)Tags.Global | (int)Tags.HUD;
+        Tag = Tags.Global | Tags.HUD;
         Depth = 10000;
         black = stage == Stage.Launch ? 0f : 1f;
     }

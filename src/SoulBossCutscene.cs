@@ -44,7 +44,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
         this.finalRoom = finalRoom;
         this.alreadyFinal = alreadyFinal;
         Current = this;
-        Tag = (int)Tags.Global | (int)Tags.HUD;
+        Tag = Tags.Global | Tags.HUD;
         Depth = 10000;
         black = alreadyFinal ? 1f : 0f;
     }

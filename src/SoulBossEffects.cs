@@ -15,7 +15,7 @@ internal sealed class SoulBossHud : Entity
     internal SoulBossHud(SoulBoss boss)
     {
         this.boss = boss;
-        Tag = (int)Tags.HUD;
+        Tag = Tags.HUD;
         Depth = -100000;
     }
 
@@ -214,7 +214,7 @@ internal sealed class SoulBossFinalEntry : Entity
     internal SoulBossFinalEntry(bool inFinal)
     {
         this.inFinal = inFinal;
-        Tag = (int)Tags.HUD;
+        Tag = Tags.HUD;
         Depth = 10000;
     }
 

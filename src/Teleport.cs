@@ -37,7 +37,7 @@ internal class TeleportAimEffect : Entity
 	private bool active = true, valid, hasTarget;
 	private float age, opacity;
 	private Vector2 target;
-	public TeleportAimEffect(Player owner) { this.owner = owner; target = owner.Center; Depth = -110000; Tag = (int)Tags.TransitionUpdate; }
+	public TeleportAimEffect(Player owner) { this.owner = owner; target = owner.Center; Depth = -110000; Tag = Tags.TransitionUpdate; }
 	public void SetTarget(Vector2 center, bool valid) { target = center; this.valid = valid; hasTarget = true; }
 	public void Stop() { active = false; }
 	public override void Update()
