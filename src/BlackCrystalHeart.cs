@@ -21,7 +21,7 @@ public sealed class BlackCrystalHeart : Entity
   public BlackCrystalHeart(EntityData data, Vector2 offset) : base(data.Position + offset)
   {
     FinalHeart=data.Bool("finalHeart");
-    TargetRoom=data.Attr("targetRoom","heart");
+    TargetRoom=data.Attr("targetRoom",HeartEndingRooms.Room);
     Collider=new Circle(10f);
     Depth=-9000;
     Add(new PlayerCollider(OnPlayer));
@@ -40,7 +40,7 @@ public sealed class BlackCrystalHeart : Entity
   }
   private void OnPlayer(Player player)
   {
-    if(Taken || player.Dead || SceneAs<Level>() is not { } level || level.InCutscene || level.Transitioning || (FinalHeart && !level.Session.GetFlag("lcm_ending_conversation_seen"))) return;
+    if(Taken || player.Dead || SceneAs<Level>() is not { } level || level.InCutscene || level.Transitioning || (FinalHeart && !level.Session.GetFlag(HeartEndingRooms.IntroSeen))) return;
     if(CanCollect(FinalHeart,player.DashAttacking))
     {
       HeartEndingCutscene.Start(level,player,this,FinalHeart ? HeartEndingCutscene.Kind.Credits : HeartEndingCutscene.Kind.Gateway);

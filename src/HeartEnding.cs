@@ -71,7 +71,7 @@ public sealed class HeartEndingCutscene : CutsceneEntity
     internal void TryLock(Player player)
     {
         if (cleaned || LockedPlayer != null || player.Scene != owner || player.Dead ||
-            player.StateMachine.State != 0 && player.StateMachine.State != 2 && player.StateMachine.State != 1 && player.StateMachine.State != 3) return;
+            player.StateMachine.State != Player.StNormal && player.StateMachine.State != Player.StDash && player.StateMachine.State != Player.StClimb && player.StateMachine.State != Player.StSwim) return;
         LockedPlayer = player;
         collision = player.Collidable;
         gravity = player.DummyGravity;
@@ -85,7 +85,7 @@ public sealed class HeartEndingCutscene : CutsceneEntity
         HeartApproach.Current?.Restore();
         HeartFinalMusic.Current?.Stop();
         MountainMusic.Current?.Synchronize(level);
-        level.Session.SetFlag("last_mountain_music_paused", true);
+        level.Session.SetFlag(MountainMusic.PauseFlag, true);
         Audio.SetMusic(null);
         level.Wipe?.Cancel();
         if (kind == Kind.Credits)
@@ -417,7 +417,7 @@ public sealed class HeartEndingCutscene : CutsceneEntity
         if (player != null && player.Scene == level && !player.Dead)
         {
             player.StateMachine.Locked = false;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.StateMachine.Locked = locked;
             player.Collidable = collision;
             player.DummyGravity = gravity;

@@ -39,10 +39,10 @@ internal sealed class HeartSanctumLight : Entity
     {
         BlackCrystalHeart heart = level.Entities.OfType<BlackCrystalHeart>().FirstOrDefault(h => h.FinalHeart);
         return heart?.Sprite?.RenderPosition ?? (heart?.Position
-            ?? level.Session.LevelData.Position + new Vector2(level.Bounds.Width / 2f, 56f));
+            ?? level.Session.LevelData.Position + new Vector2(level.Bounds.Width / 2f, HeartEndingRooms.FinalHeartY));
     }
 
-    internal static float Strength(Vector2 local) => StrengthAt(local, new Vector2(160f, 56f));
+    internal static float Strength(Vector2 local) => StrengthAt(local, new Vector2(160f, HeartEndingRooms.FinalHeartY));
 
     internal static float StrengthAt(Vector2 local, Vector2 source)
     {
@@ -245,8 +245,8 @@ public sealed class HeartSeamMist : Entity
             }
         }
 
-        Collect(room.Solids, 'u', 'H');
-        Collect(room.Bg, 'v', 'I');
+        Collect(room.Solids, 'u', HeartTileEffects.TileID);
+        Collect(room.Bg, 'v', HeartBackgroundEffects.TileID);
 
         float left = room.Bounds.Width * 0.5f, right = left;
         if (seams.Count > 0)
@@ -404,14 +404,14 @@ internal static class HeartStageRooms
         if (!IsTransition(name) && !IsFinal(name) && !HeartEndingRooms.IsSanctum(name)) return;
         if (Audio.AudioInitialized) Audio.SetAmbience(null);
         MidpointWind.Current?.Shutdown();
-        level.Session.SetFlag("last_mountain_music_paused", true);
-        level.Session.SetFlag("lcm_midpoint_darkness", false);
-        level.Session.SetFlag("lcm_midpoint_large_light", false);
+        level.Session.SetFlag(MountainMusic.PauseFlag, true);
+        level.Session.SetFlag(MidpointRooms.DarknessFlag, false);
+        level.Session.SetFlag(MidpointDarkness.LargeLightFlag, false);
         MidpointDarkness.Current?.RemoveSelf();
         HeartEndingRooms.Configure(level);
         if (IsTransition(name) && !level.Entities.ToAdd.OfType<HeartSeamMist>().Any())
             level.Add(new HeartSeamMist(level.Session.LevelData));
-        if (HeartFinalCutscene.ShouldBegin(name, level.Session.GetFlag("lcm_heart_intro_seen"))
+        if (HeartFinalCutscene.ShouldBegin(name, level.Session.GetFlag(HeartFinalCutscene.SeenFlag))
             && HeartFinalCutscene.Current == null)
             level.Add(new HeartFinalCutscene(level));
         else if (IsFinal(name) && HeartFinalCutscene.Current == null) HeartFinalMusic.Ensure(level);

@@ -45,8 +45,8 @@ namespace Celeste.Mod.LastCelesteMountain {
             if (automatic && !ShouldPlay(level.Session.StartedFromBeginning, level.Session.FirstLevel,
                 level.Session.GetFlag(SeenFlag)))
                 return;
-            bool music = level.Session.GetFlag("last_mountain_music_paused");
-            level.Session.SetFlag("last_mountain_music_paused", true);
+            bool music = level.Session.GetFlag(MountainMusic.PauseFlag);
+            level.Session.SetFlag(MountainMusic.PauseFlag, true);
             level.Add(new OpeningCutscene(music) { Level = level });
             MountainMusic.Current?.Synchronize(level);
         }
@@ -259,7 +259,7 @@ namespace Celeste.Mod.LastCelesteMountain {
                 LockedPlayer.Speed = Vector2.Zero;
             }
             LockedPlayer = null;
-            level.Session.SetFlag("last_mountain_music_paused", previousMusicPause);
+            level.Session.SetFlag(MountainMusic.PauseFlag, previousMusicPause);
             if (restoreAmbience)
                 Audio.SetAmbience(previousAmbience);
             if (Current == this)

@@ -26,7 +26,7 @@ public sealed class MidpointCutscene : CutsceneEntity
     EventInstance rumble;
     bool previousPause, previousWind, previousDarkness, previousCollision, previousGravity, previousLocked, previousAutoAnimate, cleaned, aborting, transferring, completed;
     string previousAmbience;
-    float previousLightAlpha, black, glow, spotlightRadius = 50f, previousTimeRate;
+    float previousLightAlpha, black, glow, spotlightRadius = MidpointDarkness.AwakeningRadius, previousTimeRate;
     Vector2 previousCameraOffset;
     bool nativeBoostStarted, nativeBoostPlaying;
     System.Collections.Generic.HashSet<BadelineDummy> previousBadelines;
@@ -48,7 +48,7 @@ public sealed class MidpointCutscene : CutsceneEntity
         black = stage == Stage.Launch ? 0f : 1f;
     }
 
-    public static bool TryStart(Level level, Player player, Stage stage, MidpointBooster booster = null, string bridgeRoom = "mid_intro_1", string fallRoom = "mid_intro_2")
+    public static bool TryStart(Level level, Player player, Stage stage, MidpointBooster booster = null, string bridgeRoom = MidpointRooms.BridgeRoom, string fallRoom = MidpointRooms.FallRoom)
     {
         if (Current != null || level.InCutscene || player == null || player.Dead) return false;
         if (MidpointRooms.Find(level, fallRoom) == null || stage != Stage.Fall && MidpointRooms.Find(level, bridgeRoom) == null)
@@ -63,14 +63,14 @@ public sealed class MidpointCutscene : CutsceneEntity
     public override void OnBegin(Level level)
     {
         var p = LockedPlayer;
-        previousPause = level.Session.GetFlag("last_mountain_music_paused"); previousWind = level.Session.GetFlag("lcm_midpoint_wind"); previousDarkness = level.Session.GetFlag("lcm_midpoint_darkness");
+        previousPause = level.Session.GetFlag(MountainMusic.PauseFlag); previousWind = level.Session.GetFlag(MidpointRooms.WindFlag); previousDarkness = level.Session.GetFlag(MidpointRooms.DarknessFlag);
         previousAmbience = level.Session.Audio.Ambience.Event;
         previousCollision = p.Collidable; previousGravity = p.DummyGravity; previousLocked = p.StateMachine.Locked; previousAutoAnimate = p.DummyAutoAnimate; previousLightAlpha = p.Light.Alpha;
         previousTimeRate = VanillaTimeRate;
         previousCameraOffset = level.CameraOffset;
         LockForStory(p);
-        level.Session.SetFlag("last_mountain_music_paused");
-        level.Session.SetFlag("lcm_midpoint_wind");
+        level.Session.SetFlag(MountainMusic.PauseFlag);
+        level.Session.SetFlag(MidpointRooms.WindFlag);
         MountainMusic.Current?.Synchronize(level);
         Audio.SetMusic(null, true, true);
         Audio.SetAmbience(null);
@@ -97,7 +97,7 @@ public sealed class MidpointCutscene : CutsceneEntity
 
     IEnumerator Routine()
     {
-        if (Level.Session.GetFlag("lcm_midpoint_seen"))
+        if (Level.Session.GetFlag(MidpointRooms.SeenFlag))
         {
             yield return Transfer(fallRoom);
             PlaceAtLanding();
@@ -285,12 +285,12 @@ public sealed class MidpointCutscene : CutsceneEntity
         Audio.Play("event:/char/badeline/maddy_join", p.Position);
         Level.Displacement.AddBurst(p.Center, 0.6f, 4, 48, 0.6f, null, null);
         badeline.Vanish(); badeline = null;
-        Level.Session.SetFlag("lcm_wave_unlocked", true);
+        Level.Session.SetFlag(MidpointRooms.WaveFlag, true);
         Level.Add(new TeleportBurst(p.Center, Vector2.UnitY, true));
         p.RefillDash(); p.RefillStamina(); yield return 0.5f;
         yield return Talk("LCM_MID_POWER");
-        for (t = 0f; t < 1f; t = Math.Min(1f, t + Engine.DeltaTime / 1.7f)) { spotlightRadius = MathHelper.Lerp(50f, 62f, Ease.SineInOut(t)); yield return null; }
-        spotlightRadius = 62f; Level.Session.SetFlag("lcm_midpoint_darkness"); MidpointDarkness.Ensure(Level); yield return null;
+        for (t = 0f; t < 1f; t = Math.Min(1f, t + Engine.DeltaTime / 1.7f)) { spotlightRadius = MathHelper.Lerp(MidpointDarkness.AwakeningRadius, MidpointDarkness.PlayingRadius, Ease.SineInOut(t)); yield return null; }
+        spotlightRadius = MidpointDarkness.PlayingRadius; Level.Session.SetFlag(MidpointRooms.DarknessFlag); MidpointDarkness.Ensure(Level); yield return null;
     }
 
     void PlaceAtLanding()
@@ -386,12 +386,12 @@ public sealed class MidpointCutscene : CutsceneEntity
             p.Speed = Vector2.Zero;
             p.Sprite?.Play("idle", false, false);
         }
-        level.Session.SetFlag("last_mountain_music_paused", previousPause);
+        level.Session.SetFlag(MountainMusic.PauseFlag, previousPause);
         LockedPlayer = null;
         if (Current == this) Current = null;
         if (aborting)
         {
-            level.Session.SetFlag("lcm_midpoint_wind", previousWind); level.Session.SetFlag("lcm_midpoint_darkness", previousDarkness);
+            level.Session.SetFlag(MidpointRooms.WindFlag, previousWind); level.Session.SetFlag(MidpointRooms.DarknessFlag, previousDarkness);
             if (Audio.AudioInitialized) Audio.SetAmbience(previousAmbience);
         }
         if (aborting && nativeBoostStarted && booster?.Scene == level) booster.RemoveSelf();

@@ -30,7 +30,7 @@ internal sealed class MidpointDarkness : Entity
 
     internal static void Ensure(Level level)
     {
-        if (level.Session.GetFlag("lcm_midpoint_darkness") || level.Session.GetFlag(LargeLightFlag))
+        if (level.Session.GetFlag(MidpointRooms.DarknessFlag) || level.Session.GetFlag(LargeLightFlag))
         {
             if ((Current == null || Current.Scene != level) && !level.Entities.ToAdd.Contains(Current))
                 level.Add(new MidpointDarkness());
@@ -98,7 +98,7 @@ internal sealed class MidpointDarkness : Entity
             reveal = Math.Min(1f, reveal + Engine.DeltaTime / 1.8f);
             if (reveal >= 1f)
             {
-                level.Session.SetFlag("lcm_midpoint_darkness", false);
+                level.Session.SetFlag(MidpointRooms.DarknessFlag, false);
                 level.Session.SetFlag(LargeLightFlag, false);
             }
         }
@@ -136,7 +136,7 @@ internal sealed class MidpointDarkness : Entity
     public override void Render()
     {
         var level = (Level)Scene;
-        if (!level.Session.GetFlag("lcm_midpoint_darkness") || MidpointCutscene.Current?.Scene == level) return;
+        if (!level.Session.GetFlag(MidpointRooms.DarknessFlag) || MidpointCutscene.Current?.Scene == level) return;
         var player = level.Tracker.GetEntity<Player>();
         if (player == null) { Draw.Rect(0, 0, 1920, 1080, Color.Black); return; }
         DrawMask((player.Center - level.Camera.Position) * 6f, 1f - Ease.SineInOut(reveal), 1f, Radius(level.Session.GetFlag(LargeLightFlag)));

@@ -176,7 +176,7 @@ public class MountainModule : EverestModule {
                           || p.StateMachine.State == Player.StDash || p.StateMachine.State == Player.StSwim;
         if (waveSource is not null && stateEligible && c.Cooldown <= 0f && wave.Pressed) {
             wave.ConsumePress(); c.Cooldown = waveSource.Cooldown;
-            if (MidpointRooms.IsActive(level)) level.Session.SetFlag("lcm_midpoint_wave_used", true);
+            if (MidpointRooms.IsActive(level)) level.Session.SetFlag(MidpointRooms.UsedWaveFlag, true);
             Shockwave shockwave = new(p, waveSource.Radius); shockwave.ApplyHits(level);
             level.Add(shockwave);
             Audio.Play("event:/game/09_core/iceball_break", p.Center)

@@ -65,14 +65,14 @@ public sealed class MusicControl : Trigger {
         base.OnEnter(player);
         Level level = (Level)Scene;
         previous = level.Session.GetFlag(MountainMusic.PauseFlag);
-        previousWind = level.Session.GetFlag("lcm_midpoint_wind");
-        previousDarkness = level.Session.GetFlag("lcm_midpoint_darkness");
-        previousLargeLight = level.Session.GetFlag("lcm_midpoint_large_light");
+        previousWind = level.Session.GetFlag(MidpointRooms.WindFlag);
+        previousDarkness = level.Session.GetFlag(MidpointRooms.DarknessFlag);
+        previousLargeLight = level.Session.GetFlag(MidpointDarkness.LargeLightFlag);
         level.Session.SetFlag(MountainMusic.PauseFlag, paused);
         if (!paused) {
-            level.Session.SetFlag("lcm_midpoint_wind", false);
-            level.Session.SetFlag("lcm_midpoint_darkness", false);
-            level.Session.SetFlag("lcm_midpoint_large_light", false);
+            level.Session.SetFlag(MidpointRooms.WindFlag, false);
+            level.Session.SetFlag(MidpointRooms.DarknessFlag, false);
+            level.Session.SetFlag(MidpointDarkness.LargeLightFlag, false);
         }
         MountainMusic.Current?.Synchronize(level);
     }
@@ -81,9 +81,9 @@ public sealed class MusicControl : Trigger {
         if (restoreOnLeave) {
             Level level = (Level)Scene;
             level.Session.SetFlag(MountainMusic.PauseFlag, previous);
-            level.Session.SetFlag("lcm_midpoint_wind", previousWind);
-            level.Session.SetFlag("lcm_midpoint_darkness", previousDarkness);
-            level.Session.SetFlag("lcm_midpoint_large_light", previousLargeLight);
+            level.Session.SetFlag(MidpointRooms.WindFlag, previousWind);
+            level.Session.SetFlag(MidpointRooms.DarknessFlag, previousDarkness);
+            level.Session.SetFlag(MidpointDarkness.LargeLightFlag, previousLargeLight);
             MidpointDarkness.Ensure(level);
             MountainMusic.Current?.Synchronize(level);
         }

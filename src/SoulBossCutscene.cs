@@ -73,8 +73,8 @@ public sealed class SoulBossCutscene : CutsceneEntity
 
     internal static void KeepWind(Level level)
     {
-        level.Session.SetFlag("lcm_midpoint_wind", true);
-        level.Session.SetFlag("last_mountain_music_paused", true);
+        level.Session.SetFlag(MidpointRooms.WindFlag, true);
+        level.Session.SetFlag(MountainMusic.PauseFlag, true);
         Audio.SetMusic(null, true);
         MountainMusic.Current?.Synchronize(level);
         if (!level.Entities.OfType<MidpointWind>().Any() && !level.Entities.ToAdd.OfType<MidpointWind>().Any())
@@ -174,7 +174,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
         if (!outro)
         {
             Vector2 center = IntroEnd();
-            if (Level.Session.GetFlag("lcm_soul_boss_music_started"))
+            if (Level.Session.GetFlag(SoulBossMusic.StartedFlag))
             {
                 Move(center);
                 LockedPlayer.Sprite.Play("idle");
@@ -282,7 +282,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
 
         Level.Session.RespawnPoint = player.Position;
         Level.Session.SetFlag("lcm_soul_final_seen");
-        Level.Session.SetFlag("lcm_soul_boss_defeated");
+        Level.Session.SetFlag(SoulBoss.DefeatedFlag);
     }
 
     public override void Update()
@@ -308,7 +308,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
     {
         if (black > 0f)
         {
-            Draw.Rect(0000, 0000, 1920, 1080, Color.Black * black);
+            Draw.Rect(0, 0, 1920, 1080, Color.Black * black);
         }
 
         if (title != null)
@@ -370,7 +370,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
             level.Session.RespawnPoint = player.Position;
             level.Camera.Position = player.CameraTarget;
             level.Session.SetFlag("lcm_soul_final_seen");
-            level.Session.SetFlag("lcm_soul_boss_defeated");
+            level.Session.SetFlag(SoulBoss.DefeatedFlag);
             KeepWind(level);
             }
             finally
@@ -410,7 +410,7 @@ public sealed class SoulBossCutscene : CutsceneEntity
         if (player != null && player.Scene == level && !player.Dead)
         {
             player.StateMachine.Locked = false;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             player.StateMachine.Locked = oldLocked;
             player.Collidable = oldCollision;
             player.DummyGravity = oldGravity;

@@ -37,7 +37,7 @@ internal sealed class SoulBossHud : Entity
     {
         if (boss.CombatActive && !boss.Dying)
         {
-            SoulBossHealthBar.Draw(boss.Health / 60f, clock, boss.Vulnerable);
+            SoulBossHealthBar.Draw(boss.Health / (float)SoulBossHealth.Maximum, clock, boss.Vulnerable);
         }
 
         if (boss.PhaseTitle != null)
@@ -180,24 +180,24 @@ internal static class SoulBossRooms
         }
 
         SoulBossCutscene.KeepWind(level);
-        level.Session.SetFlag("lcm_wave_unlocked", true);
-        if (room == "boss" && level.Session.GetFlag("lcm_soul_boss_music_started") && !level.Session.GetFlag("lcm_soul_boss_defeated"))
+        level.Session.SetFlag(MidpointRooms.WaveFlag, true);
+        if (room == "boss" && level.Session.GetFlag(SoulBossMusic.StartedFlag) && !level.Session.GetFlag(SoulBoss.DefeatedFlag))
         {
             SoulBossMusic.Ensure(level);
         }
 
-        if (room == "5_t" && !level.Session.GetFlag("lcm_midpoint_light_cleared"))
+        if (room == "5_t" && !level.Session.GetFlag(MidpointDarkness.ClearedFlag))
         {
-            level.Session.SetFlag("lcm_midpoint_darkness", true);
+            level.Session.SetFlag(MidpointRooms.DarknessFlag, true);
             MidpointDarkness.Ensure(level);
         }
 
         if (room == "boss" || room == "final")
         {
-            level.Session.SetFlag("lcm_midpoint_light_cleared", true);
+            level.Session.SetFlag(MidpointDarkness.ClearedFlag, true);
         }
 
-        if (room == "boss" && level.Session.GetFlag("lcm_soul_boss_defeated") || room == "final")
+        if (room == "boss" && level.Session.GetFlag(SoulBoss.DefeatedFlag) || room == "final")
         {
             if (!level.Session.GetFlag("lcm_soul_final_seen") && SoulBossCutscene.Current == null)
             {
@@ -218,7 +218,7 @@ internal sealed class SoulBossFinalEntry : Entity
         Depth = 10000;
     }
 
-    public override void Render() => Draw.Rect(0000, 0000, 1920, 1080, Color.Black);
+    public override void Render() => Draw.Rect(0, 0, 1920, 1080, Color.Black);
 
     public override void Update()
     {
@@ -229,12 +229,12 @@ internal sealed class SoulBossFinalEntry : Entity
             RemoveSelf();
             return;
         }
-        if (player == null || player.Dead || level.Transitioning || level.InCutscene || player.StateMachine.State != 0)
+        if (player == null || player.Dead || level.Transitioning || level.InCutscene || player.StateMachine.State != Player.StNormal)
         {
             return;
         }
 
-        SoulBossCutscene.Start(level, player, null, true, "mid_final", inFinal);
+        SoulBossCutscene.Start(level, player, null, true, SoulBoss.FinalRoom, inFinal);
         RemoveSelf();
     }
 }

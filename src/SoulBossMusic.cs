@@ -50,7 +50,7 @@ internal sealed class SoulBossMusic : Entity
     public override void Update()
     {
         var level = (Level)Scene;
-        if (MidpointRooms.Normalize(level.Session.Level) != "boss" || level.Session.GetFlag("lcm_soul_boss_defeated"))
+        if (MidpointRooms.Normalize(level.Session.Level) != "boss" || level.Session.GetFlag(SoulBoss.DefeatedFlag))
             ending = true;
         if (!level.Paused) gain = AdvanceGain(gain, ending, Engine.DeltaTime);
         if (ending && gain <= 0f) { Stop(); RemoveSelf(); return; }
