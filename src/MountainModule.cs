@@ -144,8 +144,8 @@ public class MountainModule : EverestModule {
             c.Aiming = false; c.EndEffect(); p.Speed = Vector2.Zero;
             return;
         }
-        if (p.Scene is Level boss && !p.Dead)
-            boss.Entities.OfType<SoulBoss>().FirstOrDefault()?.TryBegin(p);
+        if (p.Scene is Level playerLevel && !p.Dead)
+            playerLevel.Entities.OfType<SoulBoss>().FirstOrDefault()?.TryBegin(p);
         if (SoulBossCutscene.Current?.LockedPlayer == p) {
             if (c.Aiming) c.RestoreMomentum(p);
             c.Cooldown = 0f;
