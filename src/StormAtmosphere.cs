@@ -24,7 +24,7 @@ public class StormAtmosphere : Entity
     ];
     private GrayCloud[] cloudTextures;
 
-    private sealed class GrayCloud : System.IDisposable
+    private sealed class GrayCloud : IDisposable
     {
         private readonly VirtualTexture asset;
         private readonly Color[] pixels;

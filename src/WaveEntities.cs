@@ -9,25 +9,25 @@ namespace Celeste.Mod.LastCelesteMountain;
 public class TeleportZone : Entity
 {
     public readonly float Distance;
-    private readonly Monocle.MTexture corner;
-    private readonly Monocle.MTexture edge;
-    private readonly global::Celeste.VertexLight zoneLight; private readonly global::Celeste.BloomPoint[] cornerGlow; private float clock;
+    private readonly MTexture corner;
+    private readonly MTexture edge;
+    private readonly VertexLight zoneLight; private readonly BloomPoint[] cornerGlow; private float clock;
     public TeleportZone(EntityData d, Vector2 offset) : base(d.Position + offset)
     {
-        this.Collider = new Monocle.Hitbox(d.Width, d.Height);
+        this.Collider = new Hitbox(d.Width, d.Height);
         Distance = Math.Max(8f, d.Float("distance", 64f));
         Depth = 100;
         corner = GFX.Game["objects/LastCelesteMountain/teleportZone/corner"]; edge = GFX.Game["objects/LastCelesteMountain/teleportZone/edge"];
-        Add(zoneLight = new global::Celeste.VertexLight(new Vector2(Width / 2f, Height / 2f), new Color(175, 216, 142), 0.14f, 6, (int)MathHelper.Clamp(new Vector2(Width,Height).Length()/2f+20f,28f,112f)));
-        cornerGlow = new[] { new global::Celeste.BloomPoint(new Vector2(0f, 0f), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(Width, 0f), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(Width, Height), 0.1f, 10f), new global::Celeste.BloomPoint(new Vector2(0f, Height), 0.1f, 10f) };
-        foreach (global::Celeste.BloomPoint light in cornerGlow) Add(light);
+        Add(zoneLight = new VertexLight(new Vector2(Width / 2f, Height / 2f), new Color(175, 216, 142), 0.14f, 6, (int)MathHelper.Clamp(new Vector2(Width,Height).Length()/2f+20f,28f,112f)));
+        cornerGlow = new[] { new BloomPoint(new Vector2(0f, 0f), 0.1f, 10f), new BloomPoint(new Vector2(Width, 0f), 0.1f, 10f), new BloomPoint(new Vector2(Width, Height), 0.1f, 10f), new BloomPoint(new Vector2(0f, Height), 0.1f, 10f) };
+        foreach (BloomPoint light in cornerGlow) Add(light);
     }
     public override void Update()
     {
         base.Update();
         clock += Engine.DeltaTime;
         float pulse = (float)Math.Sin(clock * 1.8f); zoneLight.Alpha = 0.14f + pulse * 0.012f;
-        foreach (global::Celeste.BloomPoint light in cornerGlow) light.Alpha = 0.1f + pulse * 0.01f;
+        foreach (BloomPoint light in cornerGlow) light.Alpha = 0.1f + pulse * 0.01f;
     }
     public override void Render()
     {
